@@ -453,5 +453,59 @@ namespace LawDesktop
             try { if (active.View.CoreWebView2 != null) active.View.CoreWebView2.Navigate(url); }
             catch { }
         }
+
+        /// <summary>导航成功后：记住上次页面（登录页除外）、最近程序与访问记录，并按需引导设置缓存目录。</summary>
+        void OnNavigationCompleted(TabItem tab, CoreWebView2NavigationCompletedEventArgs e)
+        {
+            try
+            {
+                if (!e.IsSuccess || tab.View == null || tab.View.CoreWebView2 == null) return;
+                CoreWebView2 core = tab.View.CoreWebView2;
+                string url = core.Source ?? "";
+                if (url.StartsWith("http") && url.IndexOf("/login", StringComparison.OrdinalIgnoreCase) < 0)
+                    File.WriteAllText(LastUrlFile, url);
+                System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Regex.Match(url, "/proceeding/(\\d+)");
+                if (m.Success)
+                {
+                    RememberProceeding(url, core.DocumentTitle);
+                    VisitStore.Record(int.Parse(m.Groups[1].Value));
+                }
+                MaybePromptCacheDir(core);
+            }
+            catch (Exception ex) { AppInfo.Log("navigation completed FAILED " + ex.Message); }
+        }
+
+        /// <summary>页面脚本 postMessage 过来的消息：clip: / jserr: / reveal: / openlocal:。</summary>
+        void OnPageMessage(CoreWebView2WebMessageReceivedEventArgs e)
+        {
+            try
+            {
+                string a = e.TryGetWebMessageAsString() ?? "";
+                if (a.StartsWith("clip:", StringComparison.Ordinal)) { if (a.Length > 5) Clipboard.SetText(a.Substring(5)); }
+                else if (a.StartsWith("jserr:", StringComparison.Ordinal)) AppInfo.Log("JS ERROR " + a.Substring(6));
+                else if (a.StartsWith("reveal:", StringComparison.Ordinal)) RevealLocal(active, a.Substring(7));
+                else if (a.StartsWith("openlocal:", StringComparison.Ordinal)) OpenLocalForTab(active);
+            }
+            catch (Exception ex) { AppInfo.Log("page message FAILED " + ex.Message); }
+        }
+
+        /// <summary>不显示浏览器下载界面：页面下载存到「下载」文件夹，完成后弹提示；dl_tmp 里的缓存下载不提示。</summary>
+        void OnDownload(CoreWebView2DownloadStartingEventArgs e)
+        {
+            try
+            {
+                e.Handled = true;
+                CoreWebView2DownloadOperation op = e.DownloadOperation;
+                op.StateChanged += delegate
+                {
+                    string path = e.ResultFilePath ?? "";
+                    if (op.State != CoreWebView2DownloadState.Completed
+                        || path.StartsWith(Path.Combine(AppInfo.DataDir, "dl_tmp"), StringComparison.OrdinalIgnoreCase)) return;
+                    AppInfo.Log("download saved " + path);
+                    ShowToast("下载完成", path, delegate { try { System.Diagnostics.Process.Start("explorer.exe", "/select,\"" + path + "\""); } catch { } });
+                };
+            }
+            catch (Exception ex) { AppInfo.Log("download FAILED " + ex.Message); }
+        }
     }
 }

@@ -598,7 +598,7 @@ namespace LawDesktop
                     // because resolving a drive root adds a subfolder, and the final path must
                     // also pass the unsafe check before it is saved.
                     string resolved = PreviewCache.ResolveCacheRoot(fd.SelectedPath);
-                    string bad2;
+                    string bad2 = "";
                     // An empty resolved path is refused without a message; only a non-empty unsafe
                     // path gets the warning.
                     if (string.IsNullOrEmpty(resolved) || PreviewCache.IsUnsafeCacheRoot(resolved, LoadLocalRoot(), out bad2))

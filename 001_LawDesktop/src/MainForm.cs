@@ -138,6 +138,7 @@ namespace LawDesktop {
             FitToScreen();
             BuildSidebar();
             BuildRight();
+            BuildChrome();
             BuildTray();
             LoadWindowBounds();
             LoadZoom();

@@ -1,0 +1,3 @@
+namespace LawDesktop {
+    internal enum PreviewDownloadStatus { Success, Failed, Canceled }
+}

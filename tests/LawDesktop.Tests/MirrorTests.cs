@@ -1,0 +1,80 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace LawDesktop.Tests {
+    public class MirrorTests {
+        const string NetUse = "New connections will be remembered.\r\n\r\n\r\n" +
+            "Status       Local     Remote                    Network\r\n\r\n" +
+            "-------------------------------------------------------------------------------\r\n" +
+            "OK           Y:        \\\\nas\\public               Microsoft Windows Network\r\n" +
+            "OK           X:        https://lvshiban.example/zm Web Client Network\r\n" +
+            "The command completed successfully.\r\n";
+
+        [Fact]
+        public void NetUseDriveAndServerPathsMapToLocalTrees() {
+            Assert.Equal("X:\\", PathUtil.ParseNetUseDrive(NetUse, "lvshiban"));
+            Assert.Equal("", PathUtil.ParseNetUseDrive(NetUse, "other-host"));
+            string root = TestSite.NewTempDir(), want = Path.Combine(root, "案件电子卷宗", "合同A", "一审", "a.pdf");
+            Assert.Equal(want, PathUtil.MapToLocal(root, "user_data/f1/案件电子卷宗/合同A/一审/a.pdf"));
+            Assert.Equal(want, PathUtil.MapToLocal(root, "案件电子卷宗\\合同A\\一审\\a.pdf"));
+            Assert.Equal(want, MirrorService.MirrorPathFromRel(new MirrorConfig { Root = root }, "user_data\\f1\\案件电子卷宗\\合同A\\一审\\a.pdf"));
+        }
+
+        [Fact]
+        public void MoveToOldKeepsOneStampedCopyThatRestoreNamesBack() {
+            MirrorConfig cfg = new MirrorConfig { Root = TestSite.NewTempDir() };
+            string file = Path.Combine(cfg.Root, "案件电子卷宗", "一审", "起诉状.v2.pdf");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, "old");
+            MirrorService.MoveToOld(cfg, file);
+            File.WriteAllText(file, "older");
+            MirrorService.MoveToOld(cfg, file);
+            string oldDir = Path.Combine(cfg.Root, MirrorService.OldFolderName, "案件电子卷宗", "一审");
+            string[] olds = Directory.GetFiles(oldDir);
+            Assert.Single(olds);
+            Assert.False(File.Exists(file));
+            Assert.Equal("older", File.ReadAllText(olds[0]));
+            Assert.True((DateTime.Now - File.GetLastWriteTime(olds[0])).TotalMinutes < 1);
+            // RestoreOldSelected strips the last dot segment of the name without its extension.
+            string name = Path.GetFileName(olds[0]), baseName = Path.GetFileNameWithoutExtension(name);
+            Assert.Equal("起诉状.v2.pdf", baseName.Substring(0, baseName.LastIndexOf('.')) + Path.GetExtension(name));
+        }
+
+        [Fact]
+        public void CleanOldRemovesByAgeThenBySize() {
+            MirrorConfig cfg = new MirrorConfig { Root = TestSite.NewTempDir() };
+            string dir = Path.Combine(cfg.Root, MirrorService.OldFolderName, "a");
+            Directory.CreateDirectory(dir);
+            string stale = Path.Combine(dir, "x.1.pdf"), fresh = Path.Combine(dir, "y.1.pdf");
+            File.WriteAllText(stale, "1"); File.WriteAllText(fresh, "2");
+            File.SetLastWriteTime(stale, DateTime.Now.AddDays(-40));
+            MirrorService.CleanOld(cfg, 30);
+            Assert.False(File.Exists(stale));
+            Assert.True(File.Exists(fresh));
+            cfg.MaxOldGB = 0;
+            MirrorService.CleanOld(cfg, 30);
+            Assert.False(File.Exists(fresh));
+        }
+
+        [Fact]
+        public void AsItemsEnumeratesSerializerArrays() {
+            Assert.Empty(MirrorService.AsItems(null));
+            Assert.Equal(new object[] { 1, "a" }, MirrorService.AsItems(new ArrayList { 1, "a" }).ToArray());
+            Assert.Empty(MirrorService.AsItems("text"));
+        }
+
+        [Fact]
+        public void RecentListsRecordedVisitsNewestFirst() {
+            string f = Path.Combine(AppInfo.DataDir, "visits.txt");
+            File.WriteAllText(f, "5|" + DateTime.UtcNow.AddDays(-10).Ticks + "\n");
+            VisitStore.Record(2250);
+            VisitStore.Record(31);
+            Assert.Equal(new List<int> { 31, 2250 }, VisitStore.Recent(7));
+            Assert.Equal(new List<int> { 31, 2250, 5 }, VisitStore.Recent(30));
+        }
+    }
+}
