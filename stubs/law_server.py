@@ -1,12 +1,11 @@
 #!/usr/bin/env python3
 """Stand-in for the three servers 律师办 talks to, for running it on Linux: the firm's web site
-(AppInfo.SiteRoot), the AI recognition service (ai.json base_url = <site>/ai) and the tracking
-search page that BaiduShot captures (https://www.baidu.com/s?wd=NO, served over HTTPS on a second
-port). Python 3 standard library only; tesseract (chi_sim+eng) reads images for the AI service and
-openssl makes the search page's certificate. Every answer is computed from data/law.json and the
-files under data/user_data/<firm>/. Usage:
-  law_server.py [--port N] [--search-port N] [--data DIR] [--ready-file F]   (0 = a free port)
-The ready file gets "<site port> <search port>" once both listen."""
+(AppInfo.SiteRoot), the AI recognition service (ai.json base_url = <site>/ai; images read by tesseract)
+and the tracking search page BaiduShot captures (https://www.baidu.com/s?wd=NO, HTTPS on a second port,
+certificate made by openssl). Standard library only; every answer is computed from data/law.json and
+the files under data/user_data/<firm>/.
+Usage: law_server.py [--port N] [--search-port N] [--data DIR] [--ready-file F]  (0 = a free port;
+the ready file gets "<site port> <search port>" once both listen)."""
 import argparse, base64, datetime as dt, email.utils, html, json, mimetypes, os, re, secrets, shutil
 import ssl, subprocess, sys, tempfile, threading, time, urllib.parse as up
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
@@ -74,6 +73,11 @@ def deadlines(d, u):
     return sorted(out, key=lambda e: e['due'])
 
 
+def counts(ds):
+    return {k: sum(1 for x in ds if (k if k != 'soon' else 'hearings') in x['lists'] and (k != 'soon' or x['days'] <= 7))
+            for k in ('overdue', 'today', 'soon', 'verify')}
+
+
 def walk(d, tree):
     """Files under user_data/<firm>/<tree>, as manifest entries (rel to tree, sizes and mtimes from disk)."""
     base = os.path.join(firm_dir(d), tree); out = []
@@ -101,10 +105,7 @@ def notes(d, u):
 def is_read(d, u, n): return n.get('read') or n['id'] in READ.get(u['username'], set())
 
 
-def human(n):
-    for unit in ('B', 'KB', 'MB'):
-        if n < 1024 or unit == 'MB': return ('%d %s' % (n, unit)) if unit == 'B' else ('%.1f %s' % (n, unit))
-        n /= 1024.0
+def human(n): return '%d B' % n if n < 1024 else '%.1f KB' % (n / 1024) if n < 1 << 20 else '%.1f MB' % (n / (1 << 20))
 
 
 def fmt_time(t): return dt.datetime.fromtimestamp(t).strftime('%Y-%m-%d %H:%M')
@@ -191,22 +192,19 @@ def ai_answer(d, body):
     return json.dumps(ans, ensure_ascii=False)
 
 # ------------------------------------------------------------------ HTML
-CSS = ('body{margin:0;font:14px "Noto Sans CJK SC","Microsoft YaHei",sans-serif;color:#1e293b;background:#f1f5f9}'
-       '.sidebar{position:fixed;left:0;top:0;bottom:0;width:200px;background:#0f172a;color:#cbd5e1;overflow:auto}'
-       '.sidebar b{display:block;padding:16px;color:#fff;font-size:17px}.sidebar a{display:block;padding:8px 16px;color:#cbd5e1;text-decoration:none}'
-       '.sidebar a.on{background:#1e40af;color:#fff}.topbar{margin-left:200px;height:48px;background:#fff;border-bottom:1px solid #e2e8f0;'
-       'display:flex;align-items:center;justify-content:space-between;padding:0 20px}.main-wrapper{margin-left:200px;padding:20px}'
-       '.card{background:#fff;border:1px solid #e2e8f0;border-radius:8px;padding:14px 18px;margin-bottom:16px}'
-       'table{border-collapse:collapse;width:100%}td,th{border-bottom:1px solid #e2e8f0;padding:6px 8px;text-align:left}'
-       '.n{display:inline-block;min-width:120px;margin-right:12px;padding:10px 14px;border-radius:8px;background:#eff6ff}'
-       '.n b{display:block;font-size:24px}.red{color:#dc2626}.green{color:#16a34a}.yellow{color:#ca8a04}.muted{color:#64748b}'
-       'button{padding:5px 12px;border-radius:6px;border:1px solid #93c5fd;background:#eff6ff;cursor:pointer}'
-       'input[type=text],input[type=search],input[type=password]{padding:6px 8px;border:1px solid #cbd5e1;border-radius:6px}')
+CSS = ('body{margin:0;font:14px "Noto Sans CJK SC",sans-serif;color:#1e293b;background:#f1f5f9}.sidebar{position:fixed;top:0;bottom:0;width:200px;'
+       'background:#0f172a}.sidebar b{display:block;padding:16px;color:#fff}.sidebar a{display:block;padding:8px 16px;color:#cbd5e1;text-decoration:none}'
+       '.sidebar a.on{background:#1e40af}.topbar{margin-left:200px;background:#fff;display:flex;justify-content:space-between;padding:14px 20px}'
+       '.main-wrapper{margin-left:200px;padding:20px}.card{background:#fff;border-radius:8px;padding:6px 18px;margin-bottom:16px}'
+       'table{border-collapse:collapse;width:100%}td,th{border-bottom:1px solid #e2e8f0;padding:6px;text-align:left}'
+       '.n{display:inline-block;width:120px;margin:10px 12px 10px 0;padding:10px;background:#eff6ff}.n b{display:block;font-size:24px}'
+       '.red{color:#dc2626}.green{color:#16a34a}.yellow{color:#ca8a04}.muted{color:#64748b}')
 NAV = [('个人工作台', '/dashboard', ''), ('专注工作台', '/workspace', ''), ('日历与待办', '/calendar', ''), ('全局案件中心', '/cases', ''),
        ('物流查签中心', '/logistics', ''), ('文书与模板智库', '/documents_center', ''), ('足迹与常办', '/recent_workspace', ''),
        ('已归档卷宗', '/archived_cases', ''), ('回收站', '/recycle_bin', ''), ('消息中心', '/notifications', ''),
        ('团队与权限', '/manage_users', 'manage'), ('全景数据大屏', '/saas_overview', 'boss'), ('资金台账大屏', '/finance_dashboard', 'boss'),
        ('离线同步(网页)', '/cache-manager', ''), ('系统教程', '/tutorial', '')]
+TITLES = {p: n for n, p, _ in NAV}
 
 
 def layout(d, u, title, body, path=''):
@@ -216,6 +214,10 @@ def layout(d, u, title, body, path=''):
     return ('<!DOCTYPE html><html lang="zh-CN"><head><meta charset="utf-8"><title>%s - 律师办</title><style>%s</style></head><body>'
             '<div class="sidebar"><b>律师办 · %s</b>%s</div><div class="topbar"><span>%s</span><span>%s</span></div>'
             '<div class="main-wrapper">%s</div></body></html>') % (E(title), CSS, E(d['firm']['name']), nav, E(title), who, body)
+
+
+def card(h, body): return '<div class="card">%s%s</div>' % ('<h3>%s</h3>' % h if h else '', body)
+def nums(kv): return ''.join('<span class="n">%s<b>%s</b></span>' % x for x in kv)
 
 
 def table(head, rows):
@@ -234,44 +236,42 @@ def plink(p): return '<a href="/proceeding/%d">%s · %s</a>' % (p['id'], E(p['ca
 
 
 def dl_rows(items):
-    cls = {'overdue': 'red', 'today': 'yellow', 'verify': 'yellow'}
+    lab = lambda x: ('yellow', '待核实') if x['kind'] == 'verify' else ('red', '超期 %d 天' % -x['days']) if x['days'] < 0 else (
+        ('yellow', '今天') if x['days'] == 0 else ('', '%d 天后' % x['days']))
     return table(['日期', '事项', '案件', ''], [(x['due'], E(x['title']), '<a href="/proceeding/%d">%s</a>' % (x['proc_id'], E(x['case'])),
-                  '<span class="%s">%s</span>' % (cls.get((x['lists'] or [''])[0], ''), '超期 %d 天' % -x['days'] if x['days'] < 0 and x['kind'] == 'deadline'
-                  else ('今天' if x['days'] == 0 else ('%d 天后' % x['days'] if x['days'] > 0 else '')))) for x in items])
+                                             '<span class="%s">%s</span>' % lab(x)) for x in items])
 
 
 def mail_rows(d, mails, picks=False):
     col = {'已签收': 'green', '已退回': 'red'}
-    rows = []
-    for m in mails:
-        p = d['P'].get(m.get('proc_id'))
-        r = [E(m['no']), E(m['courier']), E(m['sender']), E(m['recipient']), E(m['remark']), E(m['sent']),
-             '<span class="%s">%s</span>' % (col.get(m['state'], 'yellow'), E(m['state'])), plink(p) if p else '']
-        if picks: r = ['<input type="checkbox" class="mail-pick" value="%s">' % E(m['no'])] + r + ['<button onclick="q(\'%s\')">查签</button>' % E(m['no'])]
-        rows.append(r)
+    rows = [[E(m[k]) for k in ('no', 'courier', 'sender', 'recipient', 'remark', 'sent')] + ['<span class="%s">%s</span>' % (
+        col.get(m['state'], 'yellow'), E(m['state'])), plink(d['P'][m['proc_id']]) if m.get('proc_id') in d['P'] else ''] for m in mails]
+    if picks: rows = [['<input type="checkbox" class="mail-pick" value="%s">' % E(m['no'])] + r + ['<button onclick="q(\'%s\')">查签</button>' % E(m['no'])]
+                      for m, r in zip(mails, rows)]
     head = ['单号', '快递', '寄件人', '收件人', '备注/内件', '寄出', '状态', '程序']
     return table((['<input type="checkbox" id="mailPickAll">'] + head + ['']) if picks else head, rows)
 
 
 LOGI_JS = r'''<script>
-function upd(){document.getElementById('pickCount').textContent=document.querySelectorAll('.mail-pick:checked').length;}
-document.getElementById('mailPickAll').addEventListener('change',function(e){document.querySelectorAll('.mail-pick').forEach(function(c){c.checked=e.target.checked;});upd();});
+var $=function(i){return document.getElementById(i);},picks=function(){return document.querySelectorAll('.mail-pick:checked');};
+function upd(){$('pickCount').textContent=picks().length;}
+$('mailPickAll').addEventListener('change',function(e){document.querySelectorAll('.mail-pick').forEach(function(c){c.checked=e.target.checked;});upd();});
 document.querySelectorAll('.mail-pick').forEach(function(c){c.addEventListener('change',upd);});
-function bridge(cmd,a,b){if(!window.LawBridge)return Promise.reject(new Error('请在律师办客户端内使用（LawBridge 不可用）'));return window.LawBridge.call(cmd,a,b);}
-function parse(r){try{return typeof r==='string'?JSON.parse(r):r;}catch(e){return {error:String(r)};}}
-function esc(s){return String(s==null?'':s).replace(/[&<>"]/g,function(c){return {'&':'&amp;','<':'&lt;','>':'&gt;','"':'&quot;'}[c];});}
-document.getElementById('slipFile').addEventListener('change',function(e){var f=e.target.files[0];if(!f)return;var out=document.getElementById('ocrOut');
- var rd=new FileReader();rd.onload=function(){var url=rd.result;document.getElementById('slipImg').src=url;out.innerHTML='识别中…';
-  bridge('OcrImage',url,'mailing').then(function(r){var o=parse(r);if(o.error){out.innerHTML='<span class="red">识别失败：'+esc(o.error)+'</span>';return;}
-   out.innerHTML='<table>'+[['单号','tracking_no'],['快递','courier'],['寄件人','sender'],['收件人','recipient'],['备注/内件','remark']].map(function(k){return '<tr><th>'+k[0]+'</th><td>'+esc(o[k[1]])+'</td></tr>';}).join('')+
-    '</table><p class="'+esc(o.status)+'">'+(o.status==='green'?'识别完整':esc(o.msg))+'</p>';if(o.tracking_no)document.getElementById('trackNo').value=o.tracking_no;},
-   function(err){out.innerHTML='<span class="red">'+esc(err&&err.message||err)+'</span>';});};rd.readAsDataURL(f);});
-function q(no){no=(no||document.getElementById('trackNo').value).trim();var out=document.getElementById('queryOut');if(!no){out.textContent='请输入单号';return Promise.resolve();}
- document.getElementById('trackNo').value=no;out.innerHTML='正在查询 '+esc(no)+' …';
- return bridge('QueryTracking',no).then(function(r){var o=parse(r);if(o.error){out.innerHTML='<span class="red">'+esc(no)+' 查询失败：'+esc(o.error)+'</span>';return;}
-  var c={ok:'green',abnormal:'red'}[o.status]||'yellow';out.innerHTML='<p><b>'+esc(no)+'</b> <span class="'+c+'">'+esc(o.msg)+'</span></p><details><summary>识别原文</summary><pre>'+esc(o.raw)+'</pre></details>'+
-   (o.shotBase64?'<img src="'+o.shotBase64+'" style="max-width:100%;border:1px solid #e2e8f0">':'');},function(err){out.innerHTML='<span class="red">'+esc(err&&err.message||err)+'</span>';});}
-function qPicked(){var ns=[].map.call(document.querySelectorAll('.mail-pick:checked'),function(c){return c.value;});var p=Promise.resolve();ns.forEach(function(n){p=p.then(function(){return q(n);});});}
+function esc(s){return String(s==null?'':s).replace(/[&<>"]/g,function(c){return '&#'+c.charCodeAt(0)+';';});}
+function run(out,go,show){if(!window.LawBridge){out.innerHTML='<span class="red">请在律师办客户端内使用</span>';return Promise.resolve();}
+ return go().then(function(r){var o;try{o=typeof r==='string'?JSON.parse(r):r;}catch(e){o={error:String(r)};}
+  out.innerHTML=o.error?'<span class="red">失败：'+esc(o.error)+'</span>':show(o);},function(e){out.innerHTML='<span class="red">'+esc(e&&e.message||e)+'</span>';});}
+$('slipFile').addEventListener('change',function(e){var f=e.target.files[0],out=$('ocrOut'),rd=new FileReader();if(!f)return;
+ rd.onload=function(){$('slipImg').src=rd.result;out.className='';out.innerHTML='识别中…';
+  run(out,function(){return LawBridge.call('OcrImage',rd.result,'mailing');},function(o){if(o.tracking_no)$('trackNo').value=o.tracking_no;
+   return '<table>'+[['单号','tracking_no'],['快递','courier'],['寄件人','sender'],['收件人','recipient'],['备注/内件','remark']].map(function(k){
+    return '<tr><th>'+k[0]+'</th><td>'+esc(o[k[1]])+'</td></tr>';}).join('')+'</table><p class="'+esc(o.status)+'">'+(o.msg?esc(o.msg):'识别完整')+'</p>';});};
+ rd.readAsDataURL(f);});
+function q(no){no=(no||$('trackNo').value).trim();var out=$('queryOut');if(!no){out.textContent='请输入单号';return Promise.resolve();}
+ $('trackNo').value=no;out.innerHTML='正在查询 '+esc(no)+' …';
+ return run(out,function(){return LawBridge.call('QueryTracking',no);},function(o){return '<p><b>'+esc(no)+'</b> <span class="'+({ok:'green',abnormal:'red'}[o.status]||'yellow')+'">'+esc(o.msg)+
+  '</span></p><details><summary>识别原文</summary><pre>'+esc(o.raw)+'</pre></details>'+(o.shotBase64?'<img src="'+o.shotBase64+'" style="max-width:100%">':'');});}
+function qPicked(){var p=Promise.resolve();picks().forEach(function(c){p=p.then(function(){return q(c.value);});});}
 </script>'''
 
 LOGIN_HTML = ('<div class="card" style="max-width:360px;margin:60px auto"><h2>系统登录</h2>%s<form method="post" action="/login">'
@@ -330,7 +330,7 @@ class Site(BaseHTTPRequestHandler):
                 if u and u['password'] == f.get('password', ''):
                     sid = secrets.token_urlsafe(24); SESS[sid] = u['username']
                     nxt = f.get('next') or '/dashboard'
-                    return self.redirect(nxt if nxt.startswith('/') and not nxt.startswith('//') else '/dashboard',
+                    return self.redirect(up.quote(nxt, safe="/?&=%:;,+@#") if nxt.startswith('/') and not nxt.startswith('//') else '/dashboard',
                                          [('Set-Cookie', 'lawsid=%s; Path=/; HttpOnly; SameSite=Lax' % sid)])
                 return self.send(200, layout(d, None, '系统登录', LOGIN_HTML % ('<p class="red">用户名或密码错误</p>', E(f.get('next', '')))))
             return self.send(200, layout(d, None, '系统登录', LOGIN_HTML % ('', E(qs.get('next', '')))))
@@ -349,14 +349,9 @@ class Site(BaseHTTPRequestHandler):
 
     # ---------------------------------------------------------------- JSON APIs
     def api(self, d, u, path, qs):
-        fid = d['firm']['id']
         if path == '/api/desktop/badges':
-            ds = deadlines(d, u)
-            cnt = lambda k: sum(1 for x in ds if k in x['lists'])
-            return self.js(dict(ok=True, overdue=cnt('overdue'), today=cnt('today'),
-                                soon=sum(1 for x in ds if 'hearings' in x['lists'] and x['days'] <= 7), verify=cnt('verify'),
-                                ts=dt.datetime.now().strftime('%H:%M'), user=u['name'], role=u['role'], firm=fid,
-                                can_manage_users=can_manage(u)))
+            return self.js(dict(ok=True, **counts(deadlines(d, u)), ts=dt.datetime.now().strftime('%H:%M'), user=u['name'], role=u['role'],
+                                firm=d['firm']['id'], can_manage_users=can_manage(u)))
         if path == '/api/desktop/notifications':
             ns = notes(d, u); after = int(qs.get('after_id') or 0)
             return self.js(dict(ok=True, max_id=max([n['id'] for n in ns] or [0]), unread=sum(1 for n in ns if not is_read(d, u, n)),
@@ -377,10 +372,8 @@ class Site(BaseHTTPRequestHandler):
             name = o.get('no') and (o['no'] + ' ' + o['title']) or (o['case'] + ' · ' + o['name'] if kind == '' else o['name'])
             return self.js(manifest(i, name, walk(d, tree)))
         if path == '/api/desktop/files_by_procs':
-            ids = [int(x) for x in re.findall(r'\d+', qs.get('ids', ''))]
-            return self.js(dict(ok=True, procs={str(i): dict(name=d['P'][i]['case'] + ' · ' + d['P'][i]['name'],
-                                                             files=manifest(i, '', walk(d, d['P'][i]['folder']))['files'])
-                                                for i in ids if i in d['P']}))
+            ps = [d['P'][int(i)] for i in re.findall(r'\d+', qs.get('ids', '')) if int(i) in d['P']]
+            return self.js(dict(ok=True, procs={str(p['id']): dict(name=p['case'] + ' · ' + p['name'], files=manifest(0, '', walk(d, p['folder']))['files']) for p in ps}))
         if path == '/api/desktop/nodes':
             q = qs.get('q', '').strip().lower()
             hit = lambda *s: not q or any(q in (x or '').lower() for x in s)
@@ -409,8 +402,6 @@ class Site(BaseHTTPRequestHandler):
               ('Content-Disposition', "%s; filename*=UTF-8''%s" % ('attachment' if attach else 'inline', Q(name)))]
         ctype = mimetypes.guess_type(name)[0] or 'application/octet-stream'
         if ctype.startswith('text/'): ctype += '; charset=utf-8'
-        if self.headers.get('If-None-Match') == tag:
-            self.send_response(304); [self.send_header(*h) for h in hd[:2]]; self.send_header('Content-Length', '0'); self.end_headers(); return
         start, end, code = 0, size - 1, 200
         m = re.match(r'bytes=(\d*)-(\d*)$', (self.headers.get('Range') or '').strip())
         if m and (m.group(1) or m.group(2)):
@@ -425,11 +416,7 @@ class Site(BaseHTTPRequestHandler):
         self.end_headers()
         if self.command == 'HEAD': return
         with open(full, 'rb') as f:
-            f.seek(start); left = end - start + 1
-            while left > 0:
-                b = f.read(min(65536, left))
-                if not b: break
-                self.wfile.write(b); left -= len(b)
+            f.seek(start); self.wfile.write(f.read(end - start + 1))
 
     # ---------------------------------------------------------------- AI service
     def ai(self, d, path):
@@ -457,166 +444,127 @@ class Site(BaseHTTPRequestHandler):
 
     def page(self, d, u, path, qs):
         P, ds = d['P'], deadlines(d, u)
-        out = lambda t, b: self.send(200, layout(d, u, t, b, path))
-        deny = lambda t: self.send(403, layout(d, u, t, '<div class="card red">无权访问此页面（需要管理权限）。</div>', path))
+        out = lambda t, *cards, code=200: self.send(code, layout(d, u, t, ''.join(card(*c) for c in cards), path))
+        lis = lambda xs: '<ul>%s</ul>' % (''.join('<li>%s</li>' % x for x in xs) or '<li class="muted">（无）</li>')
+        tot = lambda fs: '%d 个，%s' % (len(fs), human(sum(f['size'] for f in fs)))
         m = re.match(r'/(proceeding|contract_detail|client_detail)/(\d+)$', path)
         if m:
             kind, i = m.group(1), int(m.group(2))
             o = {'proceeding': P, 'client_detail': d['K'], 'contract_detail': d['C']}[kind].get(i)
-            if not o: return self.send(404, layout(d, u, '未找到', '<div class="card">没有这个记录。</div>'))
-            files = walk(d, o['folder'])
+            if not o: return out('未找到', ('', '没有这个记录。'), code=404)
+            fs = walk(d, o['folder'])
             if kind == 'proceeding':
                 k = o['client']; c = k['contract']
-                info = ('<div class="card"><h2>%s · %s</h2><p>案号：%s　法院/机构：%s　承办：%s　状态：%s</p><p>合同：<a href="/contract_detail/%d">%s</a>　'
-                        '客户：<a href="/client_detail/%d">%s</a></p><p><button id="localFolderBtn" type="button" onclick="alert(folderRelPath)">📂 打开本地文件夹</button> '
-                        '<span class="muted">%s</span></p></div>') % (E(o['case']), E(o['name']), E(o['case_no']), E(o['court']), E('、'.join(o.get('lawyers', []))),
-                        '已归档' if o.get('status') == 'archived' else '进行中', c['id'], E(c['no']), k['id'], E(k['name']), E(o['folder']))
-                body = info + '<div class="card"><h3>期限与开庭</h3>%s</div><div class="card"><h3>卷宗文件（%d 个，%s）</h3>%s</div><div class="card"><h3>邮寄记录</h3>%s</div>' % (
-                    dl_rows([x for x in ds if x['proc_id'] == i]), len(files), human(sum(f['size'] for f in files)), file_list(files),
-                    mail_rows(d, [x for x in d['mails'] if x.get('proc_id') == i]))
-                body += '<script>var folderRelPath = %s;</script>' % json.dumps(o['folder'], ensure_ascii=False)
-                return out(o['case'] + ' · ' + o['name'], body)
+                return out(o['case'] + ' · ' + o['name'], ('', (
+                    '<h2>%s · %s</h2><p>案号：%s　法院/机构：%s　承办：%s　状态：%s</p><p>合同：<a href="/contract_detail/%d">%s</a>　客户：<a href="/client_detail/%d">%s</a></p>'
+                    '<p><button id="localFolderBtn" type="button" onclick="alert(folderRelPath)">📂 打开本地文件夹</button> <span class="muted">%s</span></p>'
+                    '<script>var folderRelPath = %s;</script>') % (E(o['case']), E(o['name']), E(o['case_no']), E(o['court']), E('、'.join(o.get('lawyers', []))),
+                    '已归档' if o.get('status') == 'archived' else '进行中', c['id'], E(c['no']), k['id'], E(k['name']), E(o['folder']),
+                    json.dumps(o['folder'], ensure_ascii=False))), ('期限与开庭', dl_rows([x for x in ds if x['proc_id'] == i])),
+                    ('卷宗文件（%s）' % tot(fs), file_list(fs)), ('邮寄记录', mail_rows(d, [x for x in d['mails'] if x.get('proc_id') == i])))
             if kind == 'client_detail':
-                body = '<div class="card"><h2>%s</h2><p>合同：<a href="/contract_detail/%d">%s</a></p><ul>%s</ul></div>' % (
-                    E(o['name']), o['contract']['id'], E(o['contract']['no']), ''.join('<li>%s</li>' % plink(p) for p in o['procs']))
-                return out(o['name'], body + '<div class="card"><h3>客户材料（%d 个）</h3>%s</div>' % (len(files), file_list(files)))
-            body = '<div class="card"><h2>%s %s</h2><p>签约：%s　律师费：¥%s　已收：¥%s</p>%s</div>' % (
+                return out(o['name'], ('', '<h2>%s</h2><p>合同：<a href="/contract_detail/%d">%s</a></p>%s' % (
+                    E(o['name']), o['contract']['id'], E(o['contract']['no']), lis(plink(p) for p in o['procs']))), ('客户材料（%s）' % tot(fs), file_list(fs)))
+            return out(o['no'], ('', '<h2>%s %s</h2><p>签约：%s　律师费：¥%s　已收：¥%s</p>%s' % (
                 E(o['no']), E(o['title']), E(o['signed']), format(o['fee'], ','), format(o['paid'], ','),
-                ''.join('<p><a href="/client_detail/%d">%s</a>：%s</p>' % (k['id'], E(k['name']), '　'.join(plink(p) for p in k['procs'])) for k in o['clients']))
-            pub = walk(d, o['public'])
-            return out(o['no'], body + '<div class="card"><h3>合同公共材料</h3>%s</div><div class="card"><h3>全部卷宗（%d 个）</h3>%s</div>' % (
-                file_list(pub), len(files), file_list(files)))
+                lis('<a href="/client_detail/%d">%s</a>：%s' % (k['id'], E(k['name']), '　'.join(plink(p) for p in k['procs'])) for k in o['clients']))),
+                ('合同公共材料', file_list(walk(d, o['public']))), ('全部卷宗（%s）' % tot(fs), file_list(fs)))
+        if path in ('/manage_users', '/saas_overview', '/finance_dashboard') and not (is_boss(u) or path == '/manage_users' and can_manage(u)):
+            return out(TITLES[path], ('', '<span class="red">无权访问此页面。</span>'), code=403)
         if path == '/dashboard':
-            n = lambda k: sum(1 for x in ds if k in x['lists'])
-            soon = sum(1 for x in ds if 'hearings' in x['lists'] and x['days'] <= 7)
-            ns = [x for x in notes(d, u) if not is_read(d, u, x)]
-            body = '<div class="card">%s</div>' % ''.join('<span class="n">%s<b>%d</b></span>' % kv for kv in
-                                                           [('超期', n('overdue')), ('今日到期', n('today')), ('7 天内开庭', soon), ('待核实', n('verify'))])
-            body += '<div class="card"><h3>待办</h3>%s</div><div class="card"><h3>未读消息</h3><ul>%s</ul></div>' % (
-                dl_rows([x for x in ds if x['lists'] and (x['days'] <= 7)]),
-                ''.join('<li><a href="%s">%s</a> <span class="muted">%s · %s</span></li>' % (E(x['url']), E(x['title']), E(x['actor']), E(x['content'])) for x in ns) or '<li class="muted">没有未读消息</li>')
-            return out('个人工作台', body)
+            return out('个人工作台', ('', nums(zip(['超期', '今日到期', '7 天内开庭', '待核实'], counts(ds).values()))),
+                       ('待办', dl_rows([x for x in ds if x['lists'] and x['days'] <= 7])),
+                       ('未读消息', lis('<a href="%s">%s</a> <span class="muted">%s · %s</span>' % (E(x['url']), E(x['title']), E(x['actor']), E(x['content']))
+                                     for x in notes(d, u) if not is_read(d, u, x))))
         if path == '/workspace':
-            return out('专注工作台', '<div class="card"><h3>今天要处理</h3>%s</div><div class="card"><h3>我的程序</h3><ul>%s</ul></div>' % (
-                dl_rows([x for x in ds if set(x['lists']) & {'overdue', 'today', 'verify'}]),
-                ''.join('<li>%s</li>' % plink(p) for p in my_procs(d, u) if p.get('status') != 'archived')))
-        if path == '/calendar':
-            return out('日历与待办', '<div class="card">%s</div>' % dl_rows(ds))
+            return out('专注工作台', ('今天要处理', dl_rows([x for x in ds if set(x['lists']) & {'overdue', 'today', 'verify'}])),
+                       ('我的程序', lis(plink(p) for p in my_procs(d, u) if p.get('status') != 'archived')))
+        if path == '/calendar': return out('日历与待办', ('', dl_rows(ds)))
         if path == '/cases':
             q = qs.get('q', '').strip()
             rows = [('<a href="/contract_detail/%d">%s</a> %s' % (c['id'], E(c['no']), E(c['title'])), '<a href="/client_detail/%d">%s</a>' % (k['id'], E(k['name'])),
                      plink(p), E(p['court']), '已归档' if p.get('status') == 'archived' else '进行中')
-                    for c in d['contracts'] for k in c['clients'] for p in k['procs']
-                    if not q or q in ' '.join([c['no'], c['title'], k['name'], p['case'], p['name'], p['case_no']])]
-            return out('全局案件中心', '<div class="card"><form><input type="search" name="q" placeholder="搜索合同/客户/案件" value="%s"> <button>搜索</button></form></div><div class="card">%s</div>' % (
-                E(q), table(['合同', '客户', '程序', '法院/机构', '状态'], rows)))
+                    for c in d['contracts'] for k in c['clients'] for p in k['procs'] if q in ' '.join([c['no'], c['title'], k['name'], p['case'], p['name'], p['case_no']])]
+            return out('全局案件中心', ('', '<form><input type="search" name="q" placeholder="搜索合同/客户/案件" value="%s"> <button>搜索</button></form>' % E(q)),
+                       ('', table(['合同', '客户', '程序', '法院/机构', '状态'], rows)))
         if path == '/logistics':
-            body = ('<div class="card"><h3>邮寄记录</h3><p>已选 <b id="pickCount">0</b> 条 <button type="button" onclick="qPicked()">查签选中</button></p>%s</div>'
-                    '<div class="card"><h3>上传快递单截图识别</h3><input type="file" id="slipFile" accept="image/*"> <img id="slipImg" style="max-height:120px;vertical-align:top">'
-                    '<div id="ocrOut" class="muted">选择快递单图片后自动识别单号、寄件人、收件人、备注。</div></div>'
-                    '<div class="card"><h3>单号查签</h3><input type="text" id="trackNo" placeholder="输入快递单号"> <button type="button" onclick="q()">查签</button>'
-                    '<div id="queryOut" class="muted"></div></div>') % mail_rows(d, d['mails'], True)
-            return out('物流查签中心', body + LOGI_JS)
+            return out('物流查签中心', ('邮寄记录', '<p>已选 <b id="pickCount">0</b> 条 <button type="button" onclick="qPicked()">查签选中</button></p>' + mail_rows(d, d['mails'], True)),
+                       ('上传快递单截图识别', '<input type="file" id="slipFile" accept="image/*"> <img id="slipImg" style="max-height:120px;vertical-align:top">'
+                        '<div id="ocrOut" class="muted">选择快递单图片后自动识别单号、寄件人、收件人、备注。</div>'),
+                       ('单号查签', '<input type="text" id="trackNo" placeholder="输入快递单号"> <button type="button" onclick="q()">查签</button><div id="queryOut"></div>' + LOGI_JS))
         if path == '/documents_center':
-            fs = walk(d, d['templates'])
-            return out('文书与模板智库', '<div class="card"><h3>文书模板（%d）</h3>%s</div>' % (len(fs), file_list(fs)))
-        if path == '/recent_workspace':
-            rows = []
-            for p in my_procs(d, u):
-                fs = walk(d, p['folder'])
-                rows.append((max([f['mtime'] for f in fs] or [0]), plink(p), len(fs)))
-            return out('足迹与常办', '<div class="card">%s</div>' % table(['程序', '文件数', '最近更新'], [
-                (r[1], r[2], fmt_time(r[0]) if r[0] else '—') for r in sorted(rows, key=lambda r: r[0], reverse=True)]))
+            fs = walk(d, d['templates']); return out('文书与模板智库', ('文书模板（%d）' % len(fs), file_list(fs)))
+        if path in ('/recent_workspace', '/cache-manager'):
+            rows = sorted(((max([f['mtime'] for f in fs] or [0]), p, fs) for p in (my_procs(d, u) if path == '/recent_workspace' else P.values())
+                           for fs in [walk(d, p['folder'])]), key=lambda r: -r[0])
+            return out(TITLES[path], ('', table(['程序', '文件', '最近更新', ''], [(plink(p), tot(fs), fmt_time(t) if t else '—',
+                       '<a href="/api/desktop/manifest/%d">清单</a>' % p['id']) for t, p, fs in rows])))
         if path == '/archived_cases':
-            return out('已归档卷宗', '<div class="card"><ul>%s</ul></div>' % (''.join('<li>%s · %s</li>' % (plink(p), E(p['case_no'])) for p in P.values()
-                                                                                if p.get('status') == 'archived') or '<li class="muted">（无）</li>'))
+            return out('已归档卷宗', ('', lis('%s · %s' % (plink(p), E(p['case_no'])) for p in P.values() if p.get('status') == 'archived')))
         if path == '/recycle_bin':
-            return out('回收站', '<div class="card">%s</div>' % table(['文件', '原位置', '删除人', '删除时间'], [
-                (E(x['name']), E(x['from']), E(x['by']), E(x['deleted'])) for x in d.get('recycle_bin', [])]))
+            return out('回收站', ('', table(['文件', '原位置', '删除人', '删除时间'], [[E(x[k]) for k in ('name', 'from', 'by', 'deleted')] for x in d.get('recycle_bin', [])])))
         if path == '/notifications':
-            rows = [('' if is_read(d, u, x) else '<b class="red">●</b>', '<a href="%s">%s</a>' % (E(x['url']), E(x['title'])), E(x['content']), E(x['actor']),
-                     '' if is_read(d, u, x) else '<button onclick="fetch(\'/api/notifications/read/%d\',{method:\'POST\'}).then(function(){location.reload()})">标为已读</button>' % x['id'])
-                    for x in notes(d, u)]
-            return out('消息中心', '<div class="card">%s</div>' % table(['', '标题', '内容', '来自', ''], rows))
+            return out('消息中心', ('', table(['', '标题', '内容', '来自', ''], [(
+                '' if is_read(d, u, x) else '<b class="red">●</b>', '<a href="%s">%s</a>' % (E(x['url']), E(x['title'])), E(x['content']), E(x['actor']),
+                '' if is_read(d, u, x) else '<button onclick="fetch(\'/api/notifications/read/%d\',{method:\'POST\'}).then(function(){location.reload()})">标为已读</button>' % x['id'])
+                for x in notes(d, u)])))
         if path == '/manage_users':
-            if not can_manage(u): return deny('团队与权限')
-            return out('团队与权限', '<div class="card">%s</div>' % table(['登录名', '姓名', '角色'], [(E(x['username']), E(x['name']), E(x['role'])) for x in d['users']]))
+            return out('团队与权限', ('', table(['登录名', '姓名', '角色'], [(E(x['username']), E(x['name']), E(x['role'])) for x in d['users']])))
         if path == '/saas_overview':
-            if not is_boss(u): return deny('全景数据大屏')
             fs = walk(d, '.'); st = {}
             for x in d['mails']: st[x['state']] = st.get(x['state'], 0) + 1
-            return out('全景数据大屏', '<div class="card">%s</div><div class="card"><h3>邮件状态</h3>%s</div>' % (''.join('<span class="n">%s<b>%s</b></span>' % kv for kv in [
-                ('合同', len(d['C'])), ('客户', len(d['K'])), ('程序', len(P)), ('进行中', sum(1 for p in P.values() if p.get('status') != 'archived')),
-                ('文件', len(fs)), ('卷宗容量', human(sum(f['size'] for f in fs)))]), table(['状态', '件数'], sorted(st.items()))))
+            return out('全景数据大屏', ('', nums([('合同', len(d['C'])), ('客户', len(d['K'])), ('程序', len(P)), ('进行中', sum(p.get('status') != 'archived' for p in P.values())),
+                                              ('文件', len(fs)), ('卷宗容量', human(sum(f['size'] for f in fs)))])), ('邮件状态', table(['状态', '件数'], sorted(st.items()))))
         if path == '/finance_dashboard':
-            if not is_boss(u): return deny('资金台账大屏')
-            cs = d['contracts']
-            rows = [('<a href="/contract_detail/%d">%s</a>' % (c['id'], E(c['no'])), E(c['title']), format(c['fee'], ','), format(c['paid'], ','), format(c['fee'] - c['paid'], ','))
-                    for c in cs] + [('<b>合计</b>', '', *(format(sum(f(c) for c in cs), ',') for f in (lambda c: c['fee'], lambda c: c['paid'], lambda c: c['fee'] - c['paid'])))]
-            return out('资金台账大屏', '<div class="card">%s</div>' % table(['合同', '名称', '律师费', '已收', '未收'], rows))
-        if path == '/cache-manager':
-            rows = []
-            for p in P.values():
-                fs = walk(d, p['folder'])
-                rows.append((plink(p), len(fs), human(sum(f['size'] for f in fs)), '<a href="/api/desktop/manifest/%d">清单</a>' % p['id']))
-            return out('离线同步(网页)', '<div class="card">%s</div>' % table(['程序', '文件数', '大小', ''], rows))
-        if path == '/tutorial':
-            return out('系统教程', '<div class="card"><ol>%s</ol></div>' % ''.join('<li>%s</li>' % E(x) for x in d.get('tutorial', [])))
-        self.send(404, layout(d, u, '页面不存在', '<div class="card">没有这个页面：%s</div>' % E(path), path))
+            cs = d['contracts']; f3 = lambda c: (c['fee'], c['paid'], c['fee'] - c['paid'])
+            rows = [['<a href="/contract_detail/%d">%s</a>' % (c['id'], E(c['no'])), E(c['title'])] + [format(v, ',') for v in f3(c)] for c in cs]
+            return out('资金台账大屏', ('', table(['合同', '名称', '律师费', '已收', '未收'], rows + [['<b>合计</b>', ''] + [format(sum(f3(c)[j] for c in cs), ',') for j in range(3)]])))
+        if path == '/tutorial': return out('系统教程', ('', '<ol>%s</ol>' % ''.join('<li>%s</li>' % E(x) for x in d.get('tutorial', []))))
+        out('页面不存在', ('', '没有这个页面：' + E(path)), code=404)
+
 
 # ------------------------------------------------------------------ the search page (HTTPS)
 class Search(Site):
+    def setup(self):
+        self.request.settimeout(30); self.request.do_handshake()   # in this thread, not in the accept loop
+        super().setup()
+
     def _route(self):
         d = db(); u0 = up.urlsplit(self.path); no = dict(up.parse_qsl(u0.query)).get('wd', '').strip()
         if u0.path not in ('/s', '/'): return self.send(404, 'not found', 'text/plain')
-        m = next((x for x in d['mails'] if x['no'] == no), None) if no else None
-        big = 'font-size:30px;line-height:1.75'
+        m = next((x for x in d['mails'] if x['no'] == no), None)
         if m:
-            lines = [('运单号', m['no']), ('快递公司', m['courier']), ('状态', m['state']), ('签收方式', m['way']), ('签收时间', m['time']),
-                     ('最新轨迹', ' '.join(m['track'][0]) if m['track'] else '')]
-            res = ''.join('<div>%s：%s</div>' % (k, E(v)) for k, v in lines if v)
-            res += '<div style="margin-top:14px">物流轨迹</div>' + ''.join('<div style="font-size:24px">%s　%s</div>' % (E(t), E(s)) for t, s in m['track'])
-        elif no:
-            res = '<div>运单号：%s</div><div>未找到该单号的物流信息</div>' % E(no)
-        else:
-            res = '<div>请输入快递单号</div>'
-        page = ('<!DOCTYPE html><html><head><meta charset="utf-8"><title>%s_百度搜索</title></head><body style="margin:0;font-family:\'Noto Sans CJK SC\',sans-serif;background:#fff;color:#000">'
-                '<div style="padding:18px 40px;border-bottom:1px solid #ddd;font-size:22px">百度 <input value="%s" style="font-size:20px;width:420px"> <button style="font-size:20px">百度一下</button></div>'
-                '<div style="margin:24px 40px;padding:20px 28px;border:2px solid #ccc;border-radius:10px;width:900px;%s"><div style="font-weight:bold">快递查询结果</div>%s</div></body></html>') % (
-            E(no), E(no), big, res)
-        self.send(200, page)
-
-
-def make_cert():
-    tmp = tempfile.mkdtemp(prefix='lawstub-cert-')
-    key, crt = os.path.join(tmp, 'key.pem'), os.path.join(tmp, 'cert.pem')
-    subprocess.run(['openssl', 'req', '-x509', '-newkey', 'rsa:2048', '-nodes', '-keyout', key, '-out', crt, '-days', '30',
-                    '-subj', '/CN=www.baidu.com', '-addext', 'subjectAltName=DNS:www.baidu.com,DNS:localhost,IP:127.0.0.1'],
-                   check=True, capture_output=True)
-    return tmp, key, crt
+            res = ''.join('<div>%s：%s</div>' % (k, E(v)) for k, v in [('运单号', no), ('快递公司', m['courier']), ('状态', m['state']), ('签收方式', m['way']),
+                          ('签收时间', m['time']), ('最新轨迹', ' '.join(m['track'][0]) if m['track'] else '')] if v)
+            res += '<div>物流轨迹</div>' + ''.join('<div style="font-size:24px">%s　%s</div>' % (E(t), E(s)) for t, s in m['track'])
+        else: res = '<div>运单号：%s</div><div>未找到该单号的物流信息</div>' % E(no) if no else '<div>请输入快递单号</div>'
+        self.send(200, ('<!DOCTYPE html><html><head><meta charset="utf-8"><title>%s_百度搜索</title></head><body style="margin:0;font-family:sans-serif">'
+                        '<div style="padding:18px 40px;border-bottom:1px solid #ddd;font-size:22px">百度 <input value="%s" style="font-size:20px;width:420px"> '
+                        '<button style="font-size:20px">百度一下</button></div><div style="margin:24px 30px;padding:20px 28px;border:2px solid #ccc;width:1150px;'
+                        'font-size:30px;line-height:1.75"><b>快递查询结果</b>%s</div></body></html>') % (E(no), E(no), res))
 
 
 def main():
     global A
     ap = argparse.ArgumentParser(description=__doc__.split('\n')[0])
-    ap.add_argument('--port', type=int, default=0); ap.add_argument('--search-port', type=int, default=0)
-    ap.add_argument('--data', default=os.path.join(HERE, 'data')); ap.add_argument('--ready-file')
-    ap.add_argument('--host', default='127.0.0.1'); ap.add_argument('-v', '--verbose', action='store_true')
+    for a in ('--port', '--search-port'): ap.add_argument(a, type=int, default=0)
+    ap.add_argument('--data', default=os.path.join(HERE, 'data')); ap.add_argument('--ready-file'); ap.add_argument('-v', '--verbose', action='store_true')
     A = ap.parse_args(); db()
-    site = ThreadingHTTPServer((A.host, A.port), Site); site.daemon_threads = True
-    tmp, key, crt = make_cert()
-    search = ThreadingHTTPServer((A.host, A.search_port), Search); search.daemon_threads = True
-    ctx = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER); ctx.load_cert_chain(crt, key)
-    search.socket = ctx.wrap_socket(search.socket, server_side=True)
-    threading.Thread(target=search.serve_forever, daemon=True).start()
-    ports = '%d %d' % (site.server_address[1], search.server_address[1])
-    if A.ready_file:
-        with open(A.ready_file + '.tmp', 'w') as f: f.write(ports + '\n')
-        os.replace(A.ready_file + '.tmp', A.ready_file)
-    print('site http://%s:%d  search https://%s:%d  data %s' % (A.host, site.server_address[1], A.host, search.server_address[1], A.data), flush=True)
-    try: site.serve_forever()
-    except KeyboardInterrupt: pass
+    site, search = ThreadingHTTPServer(('127.0.0.1', A.port), Site), ThreadingHTTPServer(('127.0.0.1', A.search_port), Search)
+    tmp = tempfile.mkdtemp(); key, crt = tmp + '/key.pem', tmp + '/cert.pem'
+    try:                          # a self-signed certificate for the search page, made at start
+        subprocess.run(['openssl', 'req', '-x509', '-newkey', 'rsa:2048', '-nodes', '-keyout', key, '-out', crt, '-days', '30', '-subj',
+                        '/CN=www.baidu.com', '-addext', 'subjectAltName=DNS:www.baidu.com,IP:127.0.0.1'], check=True, capture_output=True)
+        ctx = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER); ctx.load_cert_chain(crt, key)
     finally: shutil.rmtree(tmp, ignore_errors=True)
+    search.socket = ctx.wrap_socket(search.socket, server_side=True, do_handshake_on_connect=False)
+    ports = (site.server_address[1], search.server_address[1])
+    if A.ready_file:
+        with open(A.ready_file + '.tmp', 'w') as f: f.write('%d %d\n' % ports)
+        os.replace(A.ready_file + '.tmp', A.ready_file)
+    print('site http://127.0.0.1:%d  search https://127.0.0.1:%d  data %s' % (ports + (A.data,)), flush=True)
+    threading.Thread(target=search.serve_forever, daemon=True).start()
+    site.serve_forever()
 
 
 if __name__ == '__main__':

@@ -86,6 +86,18 @@ namespace Microsoft.Web.WebView2.Core
         internal string UserAgent = "", Version = "", DownloadDir;
         internal readonly List<CoreWebView2> Views = new List<CoreWebView2>();
         internal readonly Dictionary<string, CoreWebView2> Downloads = new Dictionary<string, CoreWebView2>();
+        readonly Dictionary<string, TaskCompletionSource<string>> attached = new Dictionary<string, TaskCompletionSource<string>>();
+
+        /// <summary>The session that auto-attach opened for a page target.</summary>
+        internal TaskCompletionSource<string> Attached(string targetId)
+        {
+            lock (attached)
+            {
+                TaskCompletionSource<string> t;
+                if (!attached.TryGetValue(targetId ?? "", out t)) attached[targetId ?? ""] = t = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+                return t;
+            }
+        }
 
         static CdpBrowser()
         {
@@ -95,8 +107,11 @@ namespace Microsoft.Web.WebView2.Core
 
         static void KillAll()
         {
-            exiting = true;
-            lock (All) foreach (var b in All.Values) b.Kill();
+            List<CdpBrowser> bs;
+            lock (All) { if (exiting) return; exiting = true; bs = new List<CdpBrowser>(All.Values); }
+            // Browser.close first, so chromium reaps its own children; then kill whatever is left.
+            foreach (var b in bs) if (!b.Dead) b.Send("Browser.close", null, null);
+            foreach (var b in bs) { try { b.proc.WaitForExit(3000); } catch { } b.Kill(); }
         }
 
         void Kill()
@@ -135,14 +150,26 @@ namespace Microsoft.Web.WebView2.Core
             args.Append(" \"--user-data-dir=").Append(udf).Append('"');
             if (!string.IsNullOrWhiteSpace(extraArgs)) args.Append(' ').Append(extraArgs.Trim());
             args.Append(" about:blank");
-            var psi = new ProcessStartInfo(exe, args.ToString()) { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true, CreateNoWindow = true };
+            // setpriv --pdeathsig: chromium is killed when the thread that started it (kept alive below) goes away with the app.
+            string setpriv = File.Exists("/usr/bin/setpriv") ? "/usr/bin/setpriv" : null;
+            var psi = new ProcessStartInfo(setpriv ?? exe, (setpriv != null ? "--pdeathsig KILL -- \"" + exe + "\" " : "") + args)
+            { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true, CreateNoWindow = true };
             var err = new StringBuilder();
             proc = new Process { StartInfo = psi, EnableRaisingEvents = true };
             proc.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (err) { if (err.Length < 4000) err.AppendLine(e.Data); } };
             proc.OutputDataReceived += (s, e) => { };
             proc.Exited += (s, e) => OnGone();
-            proc.Start();
-            proc.BeginErrorReadLine(); proc.BeginOutputReadLine();
+            Exception startError = null;
+            var started = new ManualResetEvent(false);
+            new Thread(() =>
+            {
+                try { proc.Start(); proc.BeginErrorReadLine(); proc.BeginOutputReadLine(); }
+                catch (Exception ex) { startError = ex; }
+                started.Set();
+                if (startError == null) proc.WaitForExit();
+            }) { IsBackground = true, Name = "wv2-chromium" }.Start();
+            started.WaitOne();
+            if (startError != null) throw new InvalidOperationException("cannot start " + exe + ": " + startError.Message, startError);
             string[] lines = null;
             for (int i = 0; i < 300 && lines == null; i++)
             {
@@ -167,6 +194,8 @@ namespace Microsoft.Web.WebView2.Core
             Directory.CreateDirectory(DownloadDir);
             Send("Browser.setDownloadBehavior", new { behavior = "allowAndName", downloadPath = DownloadDir, eventsEnabled = true }, null).Wait(10000);
             Send("Target.setDiscoverTargets", new { discover = true }, null).Wait(10000);
+            // New pages attach paused, so a popup is closed before it loads anything (NewWindowRequested opens it in its opener).
+            Send("Target.setAutoAttach", new { autoAttach = true, waitForDebuggerOnStart = true, flatten = true, filter = new[] { new { type = "page", exclude = false } } }, null).Wait(10000);
         }
 
         /// <summary>Sends one command; params is null, a JSON text or an object to serialize. Faults on a protocol error.</summary>
@@ -245,15 +274,9 @@ namespace Microsoft.Web.WebView2.Core
                 switch (method)
                 {
                     case "Target.attachedToTarget":
-                        foreach (var x in Views) if (x.TargetId == tid && x.SessionId == null) x.SessionId = Json.S(p, "sessionId");
-                        return;
-                    case "Target.targetInfoChanged":
-                        foreach (var x in Views) if (x.TargetId == tid) x.OnTargetInfo(Json.S(ti, "title"));
-                        return;
-                    case "Target.targetCreated":
                         string opener = Json.S(ti, "openerId");
-                        if (opener != null && Json.S(ti, "type") == "page")
-                            foreach (var x in Views) if (x.TargetId == opener) Send("Target.closeTarget", new { targetId = tid }, null);
+                        if (opener != null && Views.Exists(x => x.TargetId == opener)) Send("Target.closeTarget", new { targetId = tid }, null);
+                        else lock (attached) Attached(tid).TrySetResult(Json.S(p, "sessionId"));
                         return;
                     case "Target.targetCrashed":
                         foreach (var x in Views) if (x.TargetId == tid) x.OnCrash(CoreWebView2ProcessFailedKind.RenderProcessExited);
@@ -272,15 +295,15 @@ namespace Microsoft.Web.WebView2.Core
             }
         }
 
+        int gone;
         void OnGone()
         {
-            if (Dead && proc != null && proc.HasExited && pending.Count == 0) return;
-            bool was = Dead;
+            if (Interlocked.Exchange(ref gone, 1) == 1) return;
             Dead = true;
             List<TaskCompletionSource<CdpReply>> fail;
             lock (pending) { fail = new List<TaskCompletionSource<CdpReply>>(pending.Values); pending.Clear(); }
             foreach (var t in fail) t.TrySetException(new InvalidOperationException("The browser process has exited."));
-            if (was || exiting) return;
+            if (exiting) return;
             List<CoreWebView2> vs;
             lock (Views) vs = new List<CoreWebView2>(Views);
             foreach (var x in vs) x.OnCrash(CoreWebView2ProcessFailedKind.BrowserProcessExited);

@@ -3,11 +3,19 @@ using System.IO;
 using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Xunit;
 
 namespace LawDesktop.Tests {
     /// <summary>MainForm's own preview path: download into the cache with its meta, then the HEAD check.</summary>
     public class MainFormPreviewTests {
+        /// <summary>Constructs the window without installing its WinForms synchronization context on the
+        /// test thread (which runs no message loop), so awaits inside MainForm resume on the pool.</summary>
+        static MainForm NewForm() {
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+            return new MainForm();
+        }
+
         static Task<T> Call<T>(MainForm f, string name, params object[] args) {
             return (Task<T>)typeof(MainForm).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, args);
         }
@@ -25,7 +33,7 @@ namespace LawDesktop.Tests {
                 site.UseAsSiteRoot();
                 string rel = "user_data/f1/案件电子卷宗/" + Guid.NewGuid().ToString("N") + "/起诉状.pdf";
                 PreviewPlan plan = PreviewCache.Plan(new Uri(site.Root + "/api/preview_file?path=" + Uri.EscapeDataString(rel)), AppInfo.SiteRoot, TestSite.NewTempDir());
-                MainForm f = new MainForm();
+                MainForm f = NewForm();
                 try {
                     Assert.Equal(PreviewDownloadStatus.Success, await Call<PreviewDownloadStatus>(f, "DownloadForPreviewAsync", null, plan));
                     Assert.Equal(body, File.ReadAllBytes(plan.LocalPath));
@@ -47,7 +55,7 @@ namespace LawDesktop.Tests {
             PreviewPlan plan = PreviewCache.Plan(new Uri(AppInfo.SiteRoot + "/api/preview_file?path=user_data/f1/a/b.png"), AppInfo.SiteRoot, root);
             Directory.CreateDirectory(Path.GetDirectoryName(plan.LocalPath));
             File.WriteAllText(plan.LocalPath, "png");
-            MainForm f = new MainForm();
+            MainForm f = NewForm();
             try { Assert.True(await Call<bool>(f, "IsLocalFreshAsync", null, plan)); } finally { f.Dispose(); }
         }
     }
