@@ -109,6 +109,7 @@ namespace Microsoft.Web.WebView2.Core
         {
             List<CdpBrowser> bs;
             lock (All) { if (exiting) return; exiting = true; bs = new List<CdpBrowser>(All.Values); }
+            Console.Error.WriteLine("WV2DEBUG KillAll " + Environment.StackTrace);
             // Browser.close first, so chromium reaps its own children; then kill whatever is left.
             foreach (var b in bs) if (!b.Dead) b.Send("Browser.close", null, null);
             foreach (var b in bs) { try { b.proc.WaitForExit(3000); } catch { } b.Kill(); }
