@@ -1,5 +1,5 @@
 // Stand-in for the WebView2 runtime: drives Debian's chromium (/usr/bin/chromium) over the Chrome DevTools Protocol.
-// CoreWebView2: one page target of the headless chromium, attached with a flattened DevTools session.
+// CoreWebView2: one page target of that chromium, attached with a flattened DevTools session.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -9,13 +9,14 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using Dict = System.Collections.Generic.Dictionary<string, object>;
 
 namespace Microsoft.Web.WebView2.Core
 {
     public class CoreWebView2
     {
         const string Binding = "__wv2_bridge";
-        // Defines window.chrome.webview (postMessage, hostObjects.<name>.<Method>(...) -> Promise) over the binding.
+        // window.chrome.webview over the binding: postMessage, hostObjects.<name>.<Method>(...) -> Promise, and title reports.
         const string Shim = "(function(){var b=window.__wv2_bridge;if(!b||(window.chrome&&window.chrome.webview))return;var p={},n=0,w={};" +
             "function call(o,m,a){return new Promise(function(res,rej){var i=++n;p[i]=[res,rej];b('c'+JSON.stringify({i:i,o:o,m:m,a:a}));});}" +
             "w.postMessage=function(m){b('m'+JSON.stringify(m===undefined?null:m));};w.addEventListener=function(){};w.removeEventListener=function(){};" +
@@ -23,8 +24,7 @@ namespace Microsoft.Web.WebView2.Core
             "w.hostObjects=new Proxy({},{get:function(t,o){if(typeof o!=='string'||(window.__wv2names||[]).indexOf(o)<0)return undefined;" +
             "return new Proxy({},{get:function(t2,m){if(m==='then'||typeof m!=='string')return undefined;return function(){return call(o,m,Array.prototype.slice.call(arguments));};}});}});" +
             "if(!window.chrome)window.chrome={};window.chrome.webview=w;" +
-            // DocumentTitle / DocumentTitleChanged from the top document
-            "var lt;function tt(){var t=document.title||location.href;if(t!==lt){lt=t;b('t'+t);}}if(window.top===window)document.addEventListener('DOMContentLoaded'," +
+            "var lt;function tt(){if(document.title!==lt){lt=document.title;b('t'+lt);}}if(window.top===window)document.addEventListener('DOMContentLoaded'," +
             "function(){tt();try{new MutationObserver(tt).observe(document.head||document.documentElement,{subtree:true,childList:true,characterData:true});}catch(e){}});})();";
 
         internal readonly CdpBrowser B;
@@ -33,7 +33,8 @@ namespace Microsoft.Web.WebView2.Core
         internal volatile string SessionId;
         volatile string source = "about:blank", title = "", lastTitle;
         volatile bool navFailed;
-        ulong navId;
+        internal volatile bool Committed;
+        volatile int httpStatus;
         readonly Dictionary<string, object> hosts = new Dictionary<string, object>();
         string hostNames = "[]";
         Task<CdpReply> namesScript;
@@ -60,7 +61,7 @@ namespace Microsoft.Web.WebView2.Core
                 Call("Page.addScriptToEvaluateOnNewDocument", new { source = Shim }), Call("Page.setInterceptFileChooserDialog", new { enabled = true }),
                 Call("Emulation.setFocusEmulationEnabled", new { enabled = true }), Call("Emulation.setUserAgentOverride", new { userAgent = B.UserAgent }),
                 UpdateFetch()).ConfigureAwait(false);
-            Call("Runtime.runIfWaitingForDebugger", null);
+            _ = Call("Runtime.runIfWaitingForDebugger", null);
         }
 
         internal void Close()
@@ -86,8 +87,7 @@ namespace Microsoft.Web.WebView2.Core
 
         void Raise<T>(EventHandler<T> h, T a)
         {
-            if (h == null) return;
-            try { h(this, a); } catch (Exception ex) { Console.Error.WriteLine("WebView2 event handler: " + ex); }
+            try { if (h != null) h(this, a); } catch (Exception ex) { Console.Error.WriteLine("WebView2 event handler: " + ex); }
         }
 
         public void Navigate(string uri)
@@ -105,10 +105,10 @@ namespace Microsoft.Web.WebView2.Core
         void Go(string url)
         {
             // http(s) navigations raise NavigationStarting from Fetch.requestPaused; other schemes here.
-            if (url.StartsWith("http:", StringComparison.OrdinalIgnoreCase) || url.StartsWith("https:", StringComparison.OrdinalIgnoreCase)) { Call("Page.navigate", new { url = url }); return; }
+            if (Regex.IsMatch(url, "^https?:", RegexOptions.IgnoreCase)) { Call("Page.navigate", new { url = url }); return; }
             owner.Post(() =>
             {
-                var a = new CoreWebView2NavigationStartingEventArgs(url, false, ++navId);
+                var a = new CoreWebView2NavigationStartingEventArgs(url);
                 Raise(NavigationStarting, a);
                 if (!a.Cancel) Call("Page.navigate", new { url = url });
             });
@@ -120,8 +120,7 @@ namespace Microsoft.Web.WebView2.Core
         public async Task<string> ExecuteScriptAsync(string javaScript)
         {
             var r = await Call("Runtime.evaluate", new { expression = javaScript ?? "", returnByValue = true, userGesture = true }).ConfigureAwait(false);
-            if (r.Result.ContainsKey("exceptionDetails")) return "null";
-            return Json.Raw(Json.Raw(r.RawResult, "result"), "value") ?? "null";
+            return r.Result.ContainsKey("exceptionDetails") ? "null" : Json.Raw(Json.Raw(r.RawResult, "result"), "value") ?? "null";
         }
 
         public async Task<string> CallDevToolsProtocolMethodAsync(string methodName, string parametersAsJson)
@@ -141,7 +140,7 @@ namespace Microsoft.Web.WebView2.Core
             imageStream.Write(b, 0, b.Length);
         }
 
-        // ---- host objects: window.chrome.webview.hostObjects.<name>.<Method>(args) -> Promise
+        // ---- host objects: window.chrome.webview.hostObjects.<name>.<Method>(args) -> Promise of the .NET result
         public void AddHostObjectToScript(string name, object rawObject)
         {
             if (name == null || rawObject == null) throw new ArgumentNullException(name == null ? "name" : "rawObject");
@@ -157,6 +156,7 @@ namespace Microsoft.Web.WebView2.Core
 
         void SyncHostNames()
         {
+            // The page sees only the registered names; each change adds a newer script and drops the older one.
             string names;
             lock (hosts) { names = Json.Str(new List<string>(hosts.Keys)); if (names == hostNames) return; hostNames = names; }
             string js = "window.__wv2names=" + names + ";";
@@ -168,57 +168,44 @@ namespace Microsoft.Web.WebView2.Core
 
         void HostCall(string json, int contextId)
         {
-            var d = Json.Parse(json) as Dictionary<string, object>;
-            string id = Json.S(d, "i"), name = Json.S(d, "o"), method = Json.S(d, "m");
-            object[] args = (d != null && d.ContainsKey("a") ? d["a"] as object[] : null) ?? new object[0];
-            bool ok = false; string val;
+            var d = Json.Parse(json) as Dict;
+            string name = Json.S(d, "o") ?? "", method = Json.S(d, "m"), val;
+            object[] args = d["a"] as object[] ?? new object[0];
+            bool ok = false;
             try
             {
                 object target;
-                lock (hosts) hosts.TryGetValue(name ?? "", out target);
+                lock (hosts) hosts.TryGetValue(name, out target);
                 if (target == null) throw new InvalidOperationException("Host object '" + name + "' is not available.");
                 MethodInfo mi = null;
                 foreach (var m in target.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance))
                 {
                     var ps = m.GetParameters();
-                    if (m.Name != method || ps.Length < args.Length) continue;
-                    bool fits = true;
-                    for (int i = args.Length; i < ps.Length; i++) fits &= ps[i].IsOptional;
-                    if (fits && (mi == null || ps.Length < mi.GetParameters().Length)) mi = m;
+                    if (m.Name == method && ps.Length >= args.Length && Array.TrueForAll(ps, x => x.Position < args.Length || x.IsOptional) && (mi == null || ps.Length < mi.GetParameters().Length)) mi = m;
                 }
                 if (mi == null) throw new MissingMethodException(name, method);
                 var pars = mi.GetParameters();
                 var call = new object[pars.Length];
                 for (int i = 0; i < pars.Length; i++) call[i] = i < args.Length ? ToType(args[i], pars[i].ParameterType) : pars[i].DefaultValue;
-                object r = mi.Invoke(target, call);
-                var task = r as Task;
-                if (task != null)
-                {
-                    task.Wait();
-                    var rp = task.GetType().IsGenericType ? task.GetType().GetProperty("Result") : null;
-                    r = rp != null && rp.PropertyType.Name != "VoidTaskResult" ? rp.GetValue(task) : null;
-                }
-                val = Json.Str(r); ok = true;
+                val = Json.Str(mi.Invoke(target, call)); ok = true;
             }
             catch (Exception ex)
             {
                 while (ex.InnerException != null && (ex is TargetInvocationException || ex is AggregateException)) ex = ex.InnerException;
                 val = Json.Str(ex.Message);
             }
-            Call("Runtime.evaluate", new { expression = "window.chrome.webview.__r(" + id + "," + (ok ? "true" : "false") + "," + val + ")", contextId = contextId });
+            Call("Runtime.evaluate", new { expression = "window.chrome.webview.__r(" + Json.S(d, "i") + "," + (ok ? "true," : "false,") + val + ")", contextId = contextId });
         }
 
         static object ToType(object v, Type t)
         {
             if (v == null) return t.IsValueType ? Activator.CreateInstance(t) : null;
             if (t.IsInstanceOfType(v)) return v;
-            if (t == typeof(string)) return v is string ? v : (v is Dictionary<string, object> || v is object[]) ? Json.Str(v) : Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture);
-            t = Nullable.GetUnderlyingType(t) ?? t;
-            if (t.IsEnum) return Enum.ToObject(t, Convert.ToInt64(v));
-            return Convert.ChangeType(v, t, System.Globalization.CultureInfo.InvariantCulture);
+            if (t == typeof(string)) return v is Dict || v is object[] ? Json.Str(v) : Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture);
+            return Convert.ChangeType(v, Nullable.GetUnderlyingType(t) ?? t, System.Globalization.CultureInfo.InvariantCulture);
         }
 
-        // ---- web resource interception (Fetch domain)
+        // ---- web resource interception (Fetch domain, request stage)
         public void AddWebResourceRequestedFilter(string uri, CoreWebView2WebResourceContext ResourceContext)
         {
             var re = new Regex("^" + Regex.Escape(uri ?? "*").Replace("\\*", ".*").Replace("\\?", ".") + "$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
@@ -228,82 +215,70 @@ namespace Microsoft.Web.WebView2.Core
 
         Task UpdateFetch()
         {
-            // Main-frame documents always pause (NavigationStarting); everything pauses once a filter exists.
+            // Documents always pause (NavigationStarting; their HTTP status at the response stage); everything pauses once a filter exists.
             bool any; lock (filters) any = filters.Count > 0;
-            object pat = any ? (object)new { urlPattern = "*", requestStage = "Request" } : new { urlPattern = "*", resourceType = "Document", requestStage = "Request" };
-            return Call("Fetch.enable", new { patterns = new[] { pat } });
+            return Call("Fetch.enable", new { patterns = new[] { any ? (object)new { urlPattern = "*" } : new { urlPattern = "*", resourceType = "Document" },
+                new { urlPattern = "*", resourceType = "Document", requestStage = "Response" } } });
         }
 
         static CoreWebView2WebResourceContext Ctx(string t)
         {
-            switch (t)
-            {
-                case "XHR": return CoreWebView2WebResourceContext.XmlHttpRequest;
-                case "WebSocket": return CoreWebView2WebResourceContext.Websocket;
-                case "CSPViolationReport": return CoreWebView2WebResourceContext.CspViolationReport;
-            }
             CoreWebView2WebResourceContext c;
-            return Enum.TryParse(t ?? "", false, out c) && c != CoreWebView2WebResourceContext.All ? c : CoreWebView2WebResourceContext.Other;
+            t = t == "XHR" ? "XmlHttpRequest" : t == "WebSocket" ? "Websocket" : t == "CSPViolationReport" ? "CspViolationReport" : t ?? "";
+            return Enum.TryParse(t, out c) && c != CoreWebView2WebResourceContext.All ? c : CoreWebView2WebResourceContext.Other;
         }
 
         void Continue(string rid) { Call("Fetch.continueRequest", new { requestId = rid }); }
 
-        void OnPaused(Dictionary<string, object> p)
+        void OnPaused(Dict p)
         {
             string rid = Json.S(p, "requestId"), type = Json.S(p, "resourceType");
             var req = Json.D(p, "request");
-            string url = Json.S(req, "url"), method = Json.S(req, "method");
+            string url = Json.S(req, "url") ?? "", method = Json.S(req, "method");
             bool nav = type == "Document" && Json.S(p, "frameId") == TargetId, filt;
             var ctx = Ctx(type);
-            lock (filters) filt = filters.Exists(f => (f.Value == CoreWebView2WebResourceContext.All || f.Value == ctx) && f.Key.IsMatch(url ?? ""));
+            if (p.ContainsKey("responseStatusCode") || p.ContainsKey("responseErrorReason")) { if (nav) httpStatus = (int)Json.N(p, "responseStatusCode"); Continue(rid); return; }
+            lock (filters) filt = filters.Exists(f => (f.Value == CoreWebView2WebResourceContext.All || f.Value == ctx) && f.Key.IsMatch(url));
             if ((!nav && !filt) || !owner.Post(() =>
             {
                 if (nav)
                 {
-                    var a = new CoreWebView2NavigationStartingEventArgs(url, p.ContainsKey("redirectedRequestId"), ++navId);
+                    var a = new CoreWebView2NavigationStartingEventArgs(url);
                     Raise(NavigationStarting, a);
                     if (a.Cancel)
                     {
                         Call("Fetch.failRequest", new { requestId = rid, errorReason = "Aborted" });
-                        Raise(NavigationCompleted, new CoreWebView2NavigationCompletedEventArgs(false, navId));
+                        Raise(NavigationCompleted, new CoreWebView2NavigationCompletedEventArgs(false));
                         return;
                     }
                 }
                 if (!filt) { Continue(rid); return; }
                 var e = new CoreWebView2WebResourceRequestedEventArgs(new CoreWebView2WebResourceRequest(url, method, new CoreWebView2HttpRequestHeaders(Json.D(req, "headers"))), ctx);
                 Raise(WebResourceRequested, e);
-                // The handler may hold a deferral across its own awaits; decide once it completes.
-                (e.Deferral == null ? Task.FromResult(true) : e.Deferral.Done.Task).ContinueWith(_ => Finish(rid, e));
+                // The handler may hold a deferral across its own awaits: decide once it is completed.
+                (e.Deferral == null ? Task.FromResult(true) : e.Deferral.Done.Task).ContinueWith(_ => Respond(rid, e.Response));
             })) Continue(rid);
         }
 
-        void Finish(string rid, CoreWebView2WebResourceRequestedEventArgs e)
+        void Respond(string rid, CoreWebView2WebResourceResponse r)
         {
-            var r = e.Response;
             if (r == null) { Continue(rid); return; }
             try
             {
-                byte[] body = new byte[0];
-                if (r.Content != null)
-                {
-                    using (var ms = new MemoryStream()) { r.Content.CopyTo(ms); body = ms.ToArray(); }
-                    try { r.Content.Dispose(); } catch { }
-                }
-                var hs = new List<object>();
-                foreach (var line in r.HeaderText.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries))
-                {
-                    int c = line.IndexOf(':');
-                    if (c > 0) hs.Add(new Dictionary<string, object> { { "name", line.Substring(0, c).Trim() }, { "value", line.Substring(c + 1).Trim() } });
-                }
-                var prm = new Dictionary<string, object> { { "requestId", rid }, { "responseCode", r.StatusCode }, { "responseHeaders", hs }, { "body", Convert.ToBase64String(body) } };
+                var body = new MemoryStream();
+                if (r.Content != null) using (r.Content) r.Content.CopyTo(body);
+                var hs = new List<Dict>();
+                foreach (var line in r.HeaderText.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+                    if (line.IndexOf(':') > 0) hs.Add(new Dict { { "name", line.Substring(0, line.IndexOf(':')).Trim() }, { "value", line.Substring(line.IndexOf(':') + 1).Trim() } });
+                var prm = new Dict { { "requestId", rid }, { "responseCode", r.StatusCode }, { "responseHeaders", hs }, { "body", Convert.ToBase64String(body.ToArray()) } };
                 if (!string.IsNullOrEmpty(r.ReasonPhrase)) prm["responsePhrase"] = r.ReasonPhrase;
                 Call("Fetch.fulfillRequest", prm);
             }
             catch (Exception ex) { Console.Error.WriteLine("WebView2 response: " + ex.Message); Continue(rid); }
         }
 
-        // ---- events from the page session (DevTools receive thread)
-        internal void OnEvent(string m, Dictionary<string, object> p)
+        // ---- events of the page session (on the DevTools receive thread)
+        internal void OnEvent(string m, Dict p)
         {
             switch (m)
             {
@@ -316,15 +291,18 @@ namespace Microsoft.Web.WebView2.Core
                     var f = Json.D(p, "frame");
                     if (Json.S(f, "parentId") != null) break;
                     string bad = Json.S(f, "unreachableUrl");
-                    navFailed = bad != null;
+                    navFailed = bad != null || httpStatus >= 400; // like WebView2: an HTTP error page is not a success
+                    httpStatus = 0;
                     source = bad ?? Json.S(f, "url") ?? "";
+                    Committed = true;
                     break;
                 case "Page.navigatedWithinDocument":
                     if (Json.S(p, "frameId") == TargetId) source = Json.S(p, "url") ?? source;
                     break;
                 case "Page.loadEventFired":
                     bool ok = !navFailed;
-                    owner.Post(() => Raise(NavigationCompleted, new CoreWebView2NavigationCompletedEventArgs(ok, navId)));
+                    if (string.IsNullOrEmpty(lastTitle)) OnTitle("");
+                    owner.Post(() => Raise(NavigationCompleted, new CoreWebView2NavigationCompletedEventArgs(ok)));
                     break;
                 case "Runtime.bindingCalled":
                     string pl = Json.S(p, "payload");
@@ -338,61 +316,57 @@ namespace Microsoft.Web.WebView2.Core
                     else if (pl[0] == 'c')
                     {
                         int ctx = (int)Json.N(p, "executionContextId");
-                        ThreadPool.QueueUserWorkItem(_ => HostCall(pl.Substring(1), ctx));
+                        ThreadPool.QueueUserWorkItem(_ => HostCall(pl.Substring(1), ctx)); // the app's methods block: run them off the UI thread
                     }
                     break;
                 case "Page.windowOpen":
                     string url = Json.S(p, "url");
-                    bool gesture = Json.S(p, "userGesture") == "True";
                     owner.Post(() =>
                     {
-                        var a = new CoreWebView2NewWindowRequestedEventArgs(url, gesture);
+                        var a = new CoreWebView2NewWindowRequestedEventArgs(url);
                         Raise(NewWindowRequested, a);
-                        if (!a.Handled && !string.IsNullOrEmpty(url)) Go(url); // no popup windows here: open it in this view
+                        if (!a.Handled && !string.IsNullOrEmpty(url)) Go(url); // no popup windows here: it opens in this view
                     });
                     break;
                 case "Page.javascriptDialogOpening": owner.Post(() => Dialog(p)); break;
-                case "Page.fileChooserOpened": owner.Post(() => ChooseFiles(p)); break;
+                case "Page.fileChooserOpened":
+                    owner.Post(() =>
+                    {
+                        using (var d = new OpenFileDialog { Multiselect = Json.S(p, "mode") == "selectMultiple" })
+                            if (d.ShowDialog(owner.FindForm()) == DialogResult.OK)
+                                Call("DOM.setFileInputFiles", new { files = d.FileNames, backendNodeId = (int)Json.N(p, "backendNodeId") });
+                    });
+                    break;
             }
         }
 
         void OnTitle(string t)
         {
-            if (t == null || t == lastTitle) return;
+            // An untitled document gets chromium's own tab title (the URL, or a PDF's file name), as WebView2 does.
+            if (t == "") { B.Send("Target.getTargetInfo", new { targetId = TargetId }, null).ContinueWith(r => { if (r.Status == TaskStatus.RanToCompletion) OnTitle(Json.S(Json.D(r.Result.Result, "targetInfo"), "title") ?? " "); }); return; }
+            if (t == lastTitle) return;
             lastTitle = t;
             owner.Post(() => { title = t; Raise(DocumentTitleChanged, null); });
         }
 
-        internal void OnCrash(CoreWebView2ProcessFailedKind kind)
-        {
-            owner.Post(() => Raise(ProcessFailed, new CoreWebView2ProcessFailedEventArgs(kind)));
-        }
+        internal void OnCrash(CoreWebView2ProcessFailedKind kind) { owner.Post(() => Raise(ProcessFailed, new CoreWebView2ProcessFailedEventArgs(kind))); }
 
-        void Dialog(Dictionary<string, object> p)
+        void Dialog(Dict p)
         {
             string type = Json.S(p, "type"), msg = Json.S(p, "message") ?? "";
-            bool ok = true;
-            if (type == "alert") MessageBox.Show(owner.FindForm(), msg, title);
-            else if (type == "confirm" || type == "beforeunload") ok = MessageBox.Show(owner.FindForm(), msg, title, MessageBoxButtons.OKCancel) == DialogResult.OK;
+            bool ok = type == "prompt" || (type == "alert" ? MessageBox.Show(owner.FindForm(), msg, title) != DialogResult.None
+                : MessageBox.Show(owner.FindForm(), msg, title, MessageBoxButtons.OKCancel) == DialogResult.OK);
             Call("Page.handleJavaScriptDialog", new { accept = ok, promptText = Json.S(p, "defaultPrompt") ?? "" });
         }
 
-        void ChooseFiles(Dictionary<string, object> p)
-        {
-            using (var d = new OpenFileDialog { Multiselect = Json.S(p, "mode") == "selectMultiple" })
-                if (d.ShowDialog(owner.FindForm()) == DialogResult.OK)
-                    Call("DOM.setFileInputFiles", new { files = d.FileNames, backendNodeId = (int)Json.N(p, "backendNodeId") });
-        }
-
-        // ---- downloads (Browser.setDownloadBehavior allowAndName into a temp folder, moved when complete)
-        internal void OnDownloadBegin(Dictionary<string, object> p)
+        // ---- downloads (Browser.setDownloadBehavior allowAndName into a temp folder; moved to ResultFilePath when complete)
+        internal void OnDownloadBegin(Dict p)
         {
             string guid = Json.S(p, "guid"), name = Json.S(p, "suggestedFilename");
             if (string.IsNullOrEmpty(name)) name = "download";
             string dir = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), "Downloads"), path = Path.Combine(dir, name);
             for (int i = 1; File.Exists(path); i++) path = Path.Combine(dir, Path.GetFileNameWithoutExtension(name) + " (" + i + ")" + Path.GetExtension(name));
-            var op = new CoreWebView2DownloadOperation(Json.S(p, "url"), path);
-            op.CancelAction = () => B.Send("Browser.cancelDownload", new { guid = guid }, null);
+            var op = new CoreWebView2DownloadOperation(Json.S(p, "url"), path) { CancelAction = () => B.Send("Browser.cancelDownload", new { guid = guid }, null) };
             lock (downloads) downloads[guid] = op;
             owner.Post(() =>
             {
@@ -403,36 +377,29 @@ namespace Microsoft.Web.WebView2.Core
             });
         }
 
-        internal void OnDownloadProgress(Dictionary<string, object> p)
+        internal void OnDownloadProgress(Dict p)
         {
-            string guid = Json.S(p, "guid"), state = Json.S(p, "state");
+            string guid = Json.S(p, "guid") ?? "", state = Json.S(p, "state");
             CoreWebView2DownloadOperation op;
-            lock (downloads) { downloads.TryGetValue(guid ?? "", out op); if (op != null && state != "inProgress") downloads.Remove(guid); }
-            lock (B.Downloads) if (state != "inProgress") B.Downloads.Remove(guid ?? "");
-            if (op == null) return;
-            long got = (long)Json.N(p, "receivedBytes"), total = (long)Json.N(p, "totalBytes");
-            owner.Post(() =>
+            lock (downloads) { downloads.TryGetValue(guid, out op); if (state != "inProgress") downloads.Remove(guid); }
+            if (state != "inProgress") lock (B.Downloads) B.Downloads.Remove(guid);
+            long got = (long)Json.N(p, "receivedBytes");
+            if (op != null) owner.Post(() =>
             {
-                if (total > 0) op.TotalBytesToReceive = (ulong)total;
-                if (got != op.BytesReceived) { op.BytesReceived = got; op.RaiseBytes(); }
+                op.BytesReceived = got;
                 if (state == "inProgress") return;
+                op.State = CoreWebView2DownloadState.Interrupted;
+                op.InterruptReason = CoreWebView2DownloadInterruptReason.UserCanceled;
                 if (state == "completed")
-                {
                     try
                     {
-                        string dst = Path.GetFullPath(op.ResultFilePath), dir = Path.GetDirectoryName(dst);
-                        if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
+                        string dst = Path.GetFullPath(op.ResultFilePath);
+                        Directory.CreateDirectory(Path.GetDirectoryName(dst));
                         if (File.Exists(dst)) File.Delete(dst);
                         File.Move(Path.Combine(B.DownloadDir, guid), dst);
-                        op.State = CoreWebView2DownloadState.Completed;
+                        op.State = CoreWebView2DownloadState.Completed; op.InterruptReason = CoreWebView2DownloadInterruptReason.None;
                     }
-                    catch (Exception ex)
-                    {
-                        Console.Error.WriteLine("WebView2 download: " + ex.Message);
-                        op.State = CoreWebView2DownloadState.Interrupted; op.InterruptReason = CoreWebView2DownloadInterruptReason.FileFailed;
-                    }
-                }
-                else { op.State = CoreWebView2DownloadState.Interrupted; op.InterruptReason = CoreWebView2DownloadInterruptReason.UserCanceled; }
+                    catch (Exception ex) { Console.Error.WriteLine("WebView2 download: " + ex.Message); op.InterruptReason = CoreWebView2DownloadInterruptReason.FileFailed; }
                 op.RaiseState();
             });
         }
@@ -448,11 +415,7 @@ namespace Microsoft.Web.WebView2.Core
         readonly CoreWebView2 core;
         internal string ua = "";
         internal CoreWebView2Settings(CoreWebView2 core) { this.core = core; IsStatusBarEnabled = true; }
-        public string UserAgent
-        {
-            get { return ua; }
-            set { ua = value ?? ""; core.Call("Emulation.setUserAgentOverride", new { userAgent = ua }); }
-        }
+        public string UserAgent { get { return ua; } set { ua = value ?? ""; core.Call("Emulation.setUserAgentOverride", new { userAgent = ua }); } }
         public bool IsStatusBarEnabled { get; set; }
     }
 
@@ -465,14 +428,8 @@ namespace Microsoft.Web.WebView2.Core
         {
             var r = await core.Call("Network.getCookies", string.IsNullOrEmpty(uri) ? (object)"{}" : new { urls = new[] { uri } }).ConfigureAwait(false);
             var list = new List<CoreWebView2Cookie>();
-            object arr;
-            if (r.Result.TryGetValue("cookies", out arr) && arr is object[])
-                foreach (var c in (object[])arr)
-                    list.Add(new CoreWebView2Cookie
-                    {
-                        Name = Json.S(c, "name"), Value = Json.S(c, "value"), Domain = Json.S(c, "domain"), Path = Json.S(c, "path"),
-                        IsHttpOnly = Json.S(c, "httpOnly") == "True", IsSecure = Json.S(c, "secure") == "True", IsSession = Json.S(c, "session") == "True"
-                    });
+            foreach (var c in r.Result.ContainsKey("cookies") ? r.Result["cookies"] as object[] ?? new object[0] : new object[0])
+                list.Add(new CoreWebView2Cookie(Json.S(c, "name"), Json.S(c, "value")));
             return list;
         }
 
