@@ -4,8 +4,8 @@
 and the tracking search page BaiduShot captures (https://www.baidu.com/s?wd=NO, HTTPS on a second port,
 certificate made by openssl). Standard library only; every answer is computed from data/law.json and
 the files under data/user_data/<firm>/.
-Usage: law_server.py [--port N] [--search-port N] [--data DIR] [--ready-file F]  (0 = a free port;
-the ready file gets "<site port> <search port>" once both listen)."""
+Usage: law_server.py [--port N] [--search-port N] [--data DIR] [--ready-file F] [--sessions F]  (0 = a free port;
+the ready file gets "<site port> <search port>" once both listen; the sessions file keeps sign-ins across restarts)."""
 import argparse, base64, datetime as dt, email.utils, html, json, mimetypes, os, re, secrets, shutil
 import ssl, subprocess, sys, tempfile, threading, time, urllib.parse as up
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
@@ -13,7 +13,7 @@ from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 HERE = os.path.dirname(os.path.abspath(__file__))
 A = None                       # parsed arguments
 STARTED = time.time()
-SESS = {}                      # session id -> username
+SESS = {}                      # session id -> username (kept in --sessions F)
 READ = {}                      # username -> ids of notifications read
 _db = {'mt': None, 'd': None}
 _lock = threading.Lock()
@@ -36,6 +36,12 @@ def db():
                         pr['client'] = k; d['P'][pr['id']] = pr
             _db.update(mt=mt, d=d)
         return _db['d']
+
+
+def save_sessions():
+    if A.sessions:
+        with _lock, open(A.sessions + '.tmp', 'w') as f: json.dump(SESS, f)
+        os.replace(A.sessions + '.tmp', A.sessions)
 
 
 def firm_dir(d): return os.path.join(A.data, 'user_data', d['firm']['id'])
@@ -328,15 +334,15 @@ class Site(BaseHTTPRequestHandler):
                 f = dict(up.parse_qsl(self.body().decode('utf-8', 'replace')))
                 u = user(d, f.get('username', '').strip())
                 if u and u['password'] == f.get('password', ''):
-                    sid = secrets.token_urlsafe(24); SESS[sid] = u['username']
+                    sid = secrets.token_urlsafe(24); SESS[sid] = u['username']; save_sessions()
                     nxt = f.get('next') or '/dashboard'
                     return self.redirect(up.quote(nxt, safe="/?&=%:;,+@#") if nxt.startswith('/') and not nxt.startswith('//') else '/dashboard',
-                                         [('Set-Cookie', 'lawsid=%s; Path=/; HttpOnly; SameSite=Lax' % sid)])
+                                         [('Set-Cookie', 'lawsid=%s; Path=/; Max-Age=2592000; HttpOnly; SameSite=Lax' % sid)])
                 return self.send(200, layout(d, None, '系统登录', LOGIN_HTML % ('<p class="red">用户名或密码错误</p>', E(f.get('next', '')))))
             return self.send(200, layout(d, None, '系统登录', LOGIN_HTML % ('', E(qs.get('next', '')))))
         if path == '/logout':
             m = re.search(r'lawsid=([\w-]+)', self.headers.get('Cookie', ''))
-            if m: SESS.pop(m.group(1), None)
+            if m: SESS.pop(m.group(1), None); save_sessions()
             return self.redirect('/login', [('Set-Cookie', 'lawsid=; Path=/; Max-Age=0')])
         if path == '/api/desktop/version': return self.js(d['version'])
         if path == '/download': return self.download_page(d)
@@ -548,8 +554,9 @@ def main():
     global A
     ap = argparse.ArgumentParser(description=__doc__.split('\n')[0])
     for a in ('--port', '--search-port'): ap.add_argument(a, type=int, default=0)
-    ap.add_argument('--data', default=os.path.join(HERE, 'data')); ap.add_argument('--ready-file'); ap.add_argument('-v', '--verbose', action='store_true')
+    ap.add_argument('--data', default=os.path.join(HERE, 'data')); ap.add_argument('--ready-file'); ap.add_argument('--sessions'); ap.add_argument('-v', '--verbose', action='store_true')
     A = ap.parse_args(); db()
+    if A.sessions and os.path.exists(A.sessions): SESS.update(json.load(open(A.sessions)))
     site, search = ThreadingHTTPServer(('127.0.0.1', A.port), Site), ThreadingHTTPServer(('127.0.0.1', A.search_port), Search)
     tmp = tempfile.mkdtemp(); key, crt = tmp + '/key.pem', tmp + '/cert.pem'
     try:                          # a self-signed certificate for the search page, made at start

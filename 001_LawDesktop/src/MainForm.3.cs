@@ -286,10 +286,10 @@ namespace LawDesktop
 
             ComboBox cFont = new ComboBox();
             cFont.DropDownStyle = ComboBoxStyle.DropDownList;
-            cFont.Items.AddRange(new object[] { "小", "中（默认）", "大", "特大" });
-            // Clamped to 0..3 to match the four items, so an out-of-range stored step cannot
+            cFont.Items.AddRange(new object[] { "小", "中（默认）", "大" });
+            // Clamped to 0..2 to match the three items, so an out-of-range stored step cannot
             // throw.
-            cFont.SelectedIndex = Math.Max(0, Math.Min(3, this.fontStep));
+            cFont.SelectedIndex = Math.Max(0, Math.Min(2, this.fontStep));
             cFont.Width = (int)(180 * this.uiScale);
             cFont.Margin = new Padding(0, 0, 0, (int)(6 * this.uiScale));
             addRow("界面字号：", cFont);

@@ -748,6 +748,7 @@ namespace LawDesktop
             split.Panel2.Controls.Add(right);
 
             p.Controls.Add(split);
+            split.BringToFront();
             tabs.TabPages.Add(p);
         }
 
@@ -937,19 +938,19 @@ namespace LawDesktop
                 // never reuses a file that is still open.
                 string tmp2 = Path.Combine(tmp, Guid.NewGuid().ToString("N") + Path.GetExtension(row.Rel));
                 bool ok = download != null && await download(row.Url, tmp2);
-                if (ok && File.Exists(tmp2)) LoadInto(pvServer, tmp2);
+                if (ok && File.Exists(tmp2)) await LoadInto(pvServer, tmp2);
                 else { try { pvServer.NavigateToString("<html><body style='font-family:sans-serif;color:#94a3b8;padding:20px'>服务器版本预览失败（可点「打开服务器版」）</body></html>"); } catch { } }
             }
             catch { }
         }
 
-        private void LoadInto(WebView2 wv, string path)
+        private async System.Threading.Tasks.Task LoadInto(WebView2 wv, string path)
         {
             try
             {
-                // Preview needs a ready CoreWebView2. If it is still null after the init call, a
-                // placeholder page is shown instead of navigating.
-                if (wv.CoreWebView2 == null && env != null) { try { wv.EnsureCoreWebView2Async(env); } catch { } }
+                // Preview needs a ready CoreWebView2. If it is still null once the init has been
+                // awaited, a placeholder page is shown instead of navigating.
+                if (wv.CoreWebView2 == null && env != null) { try { await wv.EnsureCoreWebView2Async(env); } catch { } }
                 if (wv.CoreWebView2 == null) { try { wv.NavigateToString("<html><body style='font-family:sans-serif;color:#94a3b8;padding:20px'>预览不可用（WebView2 环境未就绪）</body></html>"); } catch { } return; }
                 wv.Source = new Uri("file:///" + path.Replace("\\", "/"));
             }
@@ -1078,7 +1079,7 @@ namespace LawDesktop
             cacheList.Columns.Add("客户数", (int)(80 * S), HorizontalAlignment.Right);
             cacheList.Columns.Add("程序数", (int)(80 * S), HorizontalAlignment.Right);
             p.Controls.Add(cacheList);
-            top.BringToFront();
+            cacheList.BringToFront();
 
             cachePage = p;
             tabs.TabPages.Add(p);
@@ -1253,6 +1254,7 @@ namespace LawDesktop
             oldList.Columns.Add("原路径", (int)(420 * S));
             oldList.DoubleClick += delegate { OpenOldSelected(); };
             p.Controls.Add(oldList);
+            oldList.BringToFront();
 
             Panel btns = new Panel { Dock = DockStyle.Bottom, Height = (int)(46 * S) };
             Button bOpen = new Button { Text = "打开文件夹", Dock = DockStyle.Left, Width = (int)(110 * S) };
@@ -1344,12 +1346,14 @@ namespace LawDesktop
             string target = Path.Combine(cfg.Root, dir, baseName + ext);
             try
             {
-                // Whatever currently sits at the target is first moved into the old-versions
-                // folder. The old file then takes its place, so restoring never simply destroys
+                // The selected version is set aside first, as MoveToOld keeps one old version and
+                // would delete it. Whatever currently sits at the target then becomes that one old
+                // version and the selected file takes its place, so restoring never simply destroys
                 // the current copy.
+                File.Move(f, f + ".restore");
                 MirrorService.MoveToOld(cfg, target);
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
-                File.Move(f, target);
+                File.Move(f + ".restore", target);
                 MessageBox.Show("已恢复为：" + target, "律师办");
             }
             catch (Exception ex) { MessageBox.Show("恢复失败：" + ex.Message, "律师办"); }
