@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
@@ -12,6 +13,39 @@ namespace LawDesktop.Tests {
 
         static void Mouse(Control c, string what, Point p) {
             typeof(Control).GetMethod(what, Any).Invoke(c, new object[] { new MouseEventArgs(MouseButtons.Left, 1, p.X, p.Y, 0) });
+        }
+
+        /// <summary>Runs act on the next modal form that opens (a dialog or a message box), from a timer its
+        /// modal loop pumps.</summary>
+        internal static void OnDialog(Action<Form> act) {
+            Timer t = new Timer { Interval = 100 };
+            t.Tick += delegate {
+                Form d = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Modal);
+                if (d == null) return;
+                t.Stop();
+                act(d);
+            };
+            t.Start();
+        }
+
+        static IEnumerable<Control> All(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x))); }
+
+        [Fact]
+        public void SettingsOffersTheThreeFontStepsAndSavesTheChosenOne() {
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+            MainForm f = new MainForm();
+            try {
+                ComboBox font = null;
+                OnDialog(d => {
+                    font = All(d).OfType<ComboBox>().First(c => c.Items.Contains("小"));
+                    font.SelectedItem = "大";
+                    All(d).OfType<Button>().First(b => b.Text == "保存").PerformClick();
+                });
+                typeof(MainForm).GetMethod("ShowSettings", Any).Invoke(f, null);
+                Assert.Equal(new object[] { "小", "中（默认）", "大" }, font.Items.Cast<object>().ToArray());
+                Assert.Equal("2", File.ReadAllText(Path.Combine(AppInfo.DataDir, "font-scale.txt")));
+                Assert.Equal("大", ((SidebarView)typeof(MainForm).GetField("side", Any).GetValue(f)).FontLabel);
+            } finally { f.Dispose(); }
         }
 
         [Fact]

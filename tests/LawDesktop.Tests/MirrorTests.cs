@@ -3,6 +3,11 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.WinForms;
 using Xunit;
 
 namespace LawDesktop.Tests {
@@ -42,6 +47,55 @@ namespace LawDesktop.Tests {
             // RestoreOldSelected strips the last dot segment of the name without its extension.
             string name = Path.GetFileName(olds[0]), baseName = Path.GetFileNameWithoutExtension(name);
             Assert.Equal("起诉状.v2.pdf", baseName.Substring(0, baseName.LastIndexOf('.')) + Path.GetExtension(name));
+        }
+
+        const BindingFlags Any = BindingFlags.NonPublic | BindingFlags.Instance;
+        static object Field(MirrorForm m, string name) { return typeof(MirrorForm).GetField(name, Any).GetValue(m); }
+        static object Call(MirrorForm m, string name, params object[] args) { return typeof(MirrorForm).GetMethod(name, Any).Invoke(m, args); }
+
+        [Fact]
+        public void MirrorTabListsSitBelowTheirTopPanels() {
+            using (MirrorForm m = new MirrorForm(new MirrorConfig { Root = TestSite.NewTempDir() }, 1f, null, null, null)) {
+                foreach (TabPage p in ((TabControl)Field(m, "tabs")).TabPages.Cast<TabPage>().Take(3)) {
+                    p.PerformLayout();
+                    Control top = p.Controls.Cast<Control>().Single(c => c.Dock == DockStyle.Top);
+                    Assert.Equal(top.Bottom, p.Controls.Cast<Control>().Single(c => c.Dock == DockStyle.Fill).Top);
+                }
+            }
+        }
+
+        [Fact]
+        public async Task PreviewOfTheFirstSelectedRowWaitsForItsView() {
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+            CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, TestSite.NewTempDir(), null);
+            string file = Path.Combine(TestSite.NewTempDir(), "庭审笔录.txt");
+            File.WriteAllText(file, "笔录");
+            using (MirrorForm m = new MirrorForm(new MirrorConfig { Root = TestSite.NewTempDir() }, 1f, env, null, null)) {
+                WebView2 pv = (WebView2)Field(m, "pvLocal");
+                await (Task)Call(m, "LoadInto", pv, file);
+                Assert.EndsWith("/庭审笔录.txt", pv.Source.ToString());
+            }
+        }
+
+        [Fact]
+        public void RestoreOldSelectedMakesItLiveAndKeepsTheReplacedCopy() {
+            MirrorConfig cfg = new MirrorConfig { Root = TestSite.NewTempDir() };
+            string file = Path.Combine(cfg.Root, "案件电子卷宗", "一审", "起诉状.pdf");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, "v1");
+            MirrorService.MoveToOld(cfg, file);
+            File.WriteAllText(file, "v2");
+            using (MirrorForm m = new MirrorForm(cfg, 1f, null, null, null)) {
+                m.Show();
+                ListView old = (ListView)Field(m, "oldList");
+                IntPtr handle = old.Handle; // under Mono a list selects items only once it has a handle
+                old.Items[0].Selected = true;
+                MainWindowTests.OnDialog(d => d.Close());
+                Call(m, "RestoreOldSelected");
+            }
+            Assert.Equal("v1", File.ReadAllText(file));
+            string[] olds = Directory.GetFiles(Path.Combine(cfg.Root, MirrorService.OldFolderName), "*", SearchOption.AllDirectories);
+            Assert.Equal("v2", File.ReadAllText(Assert.Single(olds)));
         }
 
         [Fact]
