@@ -19,6 +19,10 @@ namespace LawDesktop.Tests {
             "OK           X:        https://lvshiban.example/zm Web Client Network\r\n" +
             "The command completed successfully.\r\n";
 
+        const BindingFlags Any = BindingFlags.NonPublic | BindingFlags.Instance;
+        static object Field(MirrorForm m, string name) { return typeof(MirrorForm).GetField(name, Any).GetValue(m); }
+        static object Call(MirrorForm m, string name, params object[] args) { return typeof(MirrorForm).GetMethod(name, Any).Invoke(m, args); }
+
         [Fact]
         public void NetUseDriveAndServerPathsMapToLocalTrees() {
             Assert.Equal("X:\\", PathUtil.ParseNetUseDrive(NetUse, "lvshiban"));
@@ -30,7 +34,7 @@ namespace LawDesktop.Tests {
         }
 
         [Fact]
-        public void MoveToOldKeepsOneStampedCopyThatRestoreNamesBack() {
+        public void MoveToOldKeepsOneStampedCopyThatRestoreSwapsWithTheLiveCopy() {
             MirrorConfig cfg = new MirrorConfig { Root = TestSite.NewTempDir() };
             string file = Path.Combine(cfg.Root, "案件电子卷宗", "一审", "起诉状.v2.pdf");
             Directory.CreateDirectory(Path.GetDirectoryName(file));
@@ -44,14 +48,19 @@ namespace LawDesktop.Tests {
             Assert.False(File.Exists(file));
             Assert.Equal("older", File.ReadAllText(olds[0]));
             Assert.True((DateTime.Now - File.GetLastWriteTime(olds[0])).TotalMinutes < 1);
-            // RestoreOldSelected strips the last dot segment of the name without its extension.
-            string name = Path.GetFileName(olds[0]), baseName = Path.GetFileNameWithoutExtension(name);
-            Assert.Equal("起诉状.v2.pdf", baseName.Substring(0, baseName.LastIndexOf('.')) + Path.GetExtension(name));
-        }
 
-        const BindingFlags Any = BindingFlags.NonPublic | BindingFlags.Instance;
-        static object Field(MirrorForm m, string name) { return typeof(MirrorForm).GetField(name, Any).GetValue(m); }
-        static object Call(MirrorForm m, string name, params object[] args) { return typeof(MirrorForm).GetMethod(name, Any).Invoke(m, args); }
+            File.WriteAllText(file, "live");
+            using (MirrorForm m = new MirrorForm(cfg, 1f, null, null, null)) {
+                m.Show();
+                ListView old = (ListView)Field(m, "oldList");
+                IntPtr handle = old.Handle; // under Mono a list selects items only once it has a handle
+                old.Items[0].Selected = true;
+                MainWindowTests.OnDialog(d => d.Close());
+                Call(m, "RestoreOldSelected");
+            }
+            Assert.Equal("older", File.ReadAllText(file));
+            Assert.Equal("live", File.ReadAllText(Assert.Single(Directory.GetFiles(oldDir))));
+        }
 
         [Fact]
         public void MirrorTabListsSitBelowTheirTopPanels() {
@@ -75,27 +84,6 @@ namespace LawDesktop.Tests {
                 await (Task)Call(m, "LoadInto", pv, file);
                 Assert.EndsWith("/庭审笔录.txt", pv.Source.ToString());
             }
-        }
-
-        [Fact]
-        public void RestoreOldSelectedMakesItLiveAndKeepsTheReplacedCopy() {
-            MirrorConfig cfg = new MirrorConfig { Root = TestSite.NewTempDir() };
-            string file = Path.Combine(cfg.Root, "案件电子卷宗", "一审", "起诉状.pdf");
-            Directory.CreateDirectory(Path.GetDirectoryName(file));
-            File.WriteAllText(file, "v1");
-            MirrorService.MoveToOld(cfg, file);
-            File.WriteAllText(file, "v2");
-            using (MirrorForm m = new MirrorForm(cfg, 1f, null, null, null)) {
-                m.Show();
-                ListView old = (ListView)Field(m, "oldList");
-                IntPtr handle = old.Handle; // under Mono a list selects items only once it has a handle
-                old.Items[0].Selected = true;
-                MainWindowTests.OnDialog(d => d.Close());
-                Call(m, "RestoreOldSelected");
-            }
-            Assert.Equal("v1", File.ReadAllText(file));
-            string[] olds = Directory.GetFiles(Path.Combine(cfg.Root, MirrorService.OldFolderName), "*", SearchOption.AllDirectories);
-            Assert.Equal("v2", File.ReadAllText(Assert.Single(olds)));
         }
 
         [Fact]
