@@ -40,8 +40,9 @@ def db():
 
 def save_sessions():
     if A.sessions:
-        with _lock, open(A.sessions + '.tmp', 'w') as f: json.dump(SESS, f)
-        os.replace(A.sessions + '.tmp', A.sessions)
+        with _lock:
+            with open(A.sessions + '.tmp', 'w') as f: json.dump(SESS, f)
+            os.replace(A.sessions + '.tmp', A.sessions)
 
 
 def firm_dir(d): return os.path.join(A.data, 'user_data', d['firm']['id'])
