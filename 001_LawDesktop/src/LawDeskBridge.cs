@@ -201,7 +201,7 @@ namespace LawDesktop {
                     if (c == '\\' && i + 1 < json.Length)
                     {
                         char n = json[i + 1];
-                        switch (n) { case 'n': sb.Append('\n'); i++; break; case 't': sb.Append('\t'); i++; break; case '"': sb.Append('"'); i++; break; case '\\': sb.Append('\\'); i++; break; case 'u': if (i + 5 < json.Length) { try { sb.Append((char)Convert.ToInt32(json.Substring(i + 2, 4), 16)); i += 5; } catch { } } else sb.Append(n); break; default: sb.Append(n); break; }
+                        switch (n) { case 'n': sb.Append('\n'); i++; break; case 't': sb.Append('\t'); i++; break; case '"': sb.Append('"'); i++; break; case '\\': sb.Append('\\'); i++; break; case 'r': sb.Append('\r'); i++; break; case 'u': if (i + 5 < json.Length) { try { sb.Append((char)Convert.ToInt32(json.Substring(i + 2, 4), 16)); i += 5; } catch { } } else { sb.Append(n); i++; } break; default: sb.Append(n); i++; break; }
                     }
                     else if (c == '"') break;
                     else sb.Append(c);

@@ -34,8 +34,9 @@ namespace LawDesktop
                 // = 1) are remapped, so any other result it returns is kept.
                 base.WndProc(ref m);
                 if ((int)m.Result == 1) {
-                    int hit = m.LParam.ToInt32();
-                    // LParam packs the screen X and Y into two 16-bit halves. The short casts keep
+                    int hit = unchecked((int)m.LParam.ToInt64());
+                    // LParam packs the screen X and Y into the two 16-bit halves of its low 32 bits
+                    // (read unchecked, as a 64-bit LParam can exceed int). The short casts keep
                     // negative coordinates on monitors left of or above the primary one, for
                     // example 0xFFF6 becomes -10.
                     Point pt = new Point((short)(hit & 0xFFFF), (short)((hit >> 16) & 0xFFFF));
@@ -231,7 +232,6 @@ namespace LawDesktop
             {
                 string udf = Path.Combine(AppInfo.DataDir, "WebView2");
                 try { Directory.CreateDirectory(udf); } catch { }
-                Directory.CreateDirectory(udf);
                 bool _udfOk = true;
                 // If the environment cannot use the data folder under DataDir, a second attempt
                 // uses a folder under TEMP. A failure there reaches the outer catch.

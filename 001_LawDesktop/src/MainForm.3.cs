@@ -34,7 +34,7 @@ namespace LawDesktop
         {
             try
             {
-                RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Run", true);
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Run", true))
                 if (key != null)
                 {
                     // The path is quoted so a location containing spaces still starts.
@@ -457,7 +457,7 @@ namespace LawDesktop
             {
                 try
                 {
-                    SaveLocalRoot(tRoot.Text.Trim());
+                    File.WriteAllText(LocalRootFile, tRoot.Text.Trim(), Encoding.UTF8);
                     // An empty cache box leaves the current cache root as is rather than clearing
                     // it.
                     if (!string.IsNullOrEmpty(tCache.Text.Trim()))
@@ -508,6 +508,7 @@ namespace LawDesktop
             f.AcceptButton = save;
             f.CancelButton = cancel;
             f.ShowDialog(this);
+            f.Dispose();
         }
 
         // 本地缓存目录：设置里保存原始值（可能是盘符根目录），真正生效的根要经过 Resolve

@@ -270,6 +270,7 @@ partial class MainForm : Form
         // The dialog is modal. Skip persists the choice, while closing by the X button only ends
         // this session's prompt.
         f.ShowDialog(owner ?? this);
+        f.Dispose();
     }
 
     private void SetupPreviewCache(CoreWebView2 core, TabItem tab)
@@ -410,14 +411,15 @@ partial class MainForm : Form
         string target = plan.LocalPath;
         bool claimed;
         // Only one download per target path runs at a time. A second request for the same file
-        // does not start another write to that path; it polls until the first one leaves a
-        // non-empty file.
+        // does not start another write to that path; it polls until the first one releases its
+        // claim, then takes the file that it left.
         lock (previewCaching) claimed = previewCaching.Add(target);
         if (!claimed)
         {
             for (int i = 0; i < 1200; i++)
             {
-                if (HasLocalFile(target)) return PreviewDownloadStatus.Success;
+                bool busy; lock (previewCaching) busy = previewCaching.Contains(target);
+                if (!busy) return HasLocalFile(target) ? PreviewDownloadStatus.Success : PreviewDownloadStatus.Failed;
                 await Task.Delay(500);
             }
             AppInfo.Log("preview sync download FAIL " + plan.Rel + " : another download stuck");

@@ -449,7 +449,7 @@ namespace LawDesktop
                 foreach (string[] f in files)
                 {
                     // Cancel is only checked between files; a download already under way runs to
-                    // completion or to its 60 second timeout.
+                    // completion, and one that never starts to its 60 second timeout.
                     if (cancelCache) break;
                     string rel = f[0];
                     long wantSize = 0;
@@ -610,12 +610,16 @@ namespace LawDesktop
             TaskCompletionSource<bool> tcs = new TaskCompletionSource<bool>();
 
             CoreWebView2 wv = active.View.CoreWebView2;
+            Timer to = new Timer();
             EventHandler<CoreWebView2DownloadStartingEventArgs> handler = null;
             // The handler is attached to the whole WebView, so it takes the first download that
             // starts after it is added, not necessarily the one clicked below; downloads must stay
             // sequential for files to land on the right targets.
             handler = delegate (object sender, CoreWebView2DownloadStartingEventArgs e)
             {
+                // Once the download has started, its own Completed or Interrupted state settles
+                // the task, however long the file takes.
+                to.Stop();
                 CoreWebView2DownloadOperation op = e.DownloadOperation;
                 string dir = Path.Combine(AppInfo.DataDir, "dl_tmp");
                 string tmp = Path.Combine(dir, Guid.NewGuid().ToString("N") + ".part");
@@ -657,14 +661,11 @@ namespace LawDesktop
 
             // This is a System.Windows.Forms.Timer, so it ticks on the UI thread and needs a
             // running message loop; UpdateProgress pumps messages between files.
-            Timer to = new Timer();
-            to.Interval = 60000; // 60s per-file safety net (DownloadStarting normally fires within seconds)
+            to.Interval = 60000; // 60s safety net until DownloadStarting fires (normally within seconds)
             to.Tick += delegate (object s, EventArgs a)
             {
                 to.Stop();
-                // A timeout resolves as false but does not cancel a download that has already
-                // started; its later StateChanged calls hit TrySetResult on a finished task and do
-                // nothing.
+                // A timeout resolves as false only when no download has started.
                 if (!tcs.Task.IsCompleted) { try { wv.DownloadStarting -= handler; } catch { } tcs.TrySetResult(false); }
             };
             to.Start();

@@ -205,7 +205,7 @@ namespace LawDesktop
                     return;
                 }
                 // 恒定叠放，最多 3 条同时显示
-                while (toasts.Count >= 3) { try { toasts[0].Close(); } catch { } toasts.RemoveAt(0); }
+                while (toasts.Count >= 3) { ToastForm old = toasts[0]; toasts.RemoveAt(0); try { old.Close(); } catch { } }
                 Rectangle wa = Screen.FromControl(this).WorkingArea;
                 var t = new ToastForm(title, body, uiScale, toasts.Count, wa, clicked);
                 t.FormClosed += delegate { toasts.Remove(t); };
@@ -318,7 +318,7 @@ namespace LawDesktop
                 {
                     string cache = System.IO.Path.Combine(AppInfo.DataDir, "badges.json");
                     File.WriteAllText(cache, "{\"overdue\":" + side.Overdue + ",\"today\":" + side.Today + ",\"soon\":" + side.Soon
-                        + ",\"verify\":" + side.Verify + ",\"user\":\"" + side.UserText + "\",\"at\":\"" + DateTime.Now.ToString("HH:mm:ss") + "\"}", Encoding.UTF8);
+                        + ",\"verify\":" + side.Verify + ",\"user\":" + JsonStr(side.UserText) + ",\"at\":\"" + DateTime.Now.ToString("HH:mm:ss") + "\"}", Encoding.UTF8);
                 }
                 catch { }
                 if (tray != null)
@@ -418,7 +418,7 @@ namespace LawDesktop
             });
         }
 
-        /// <summary>启动后静默自动更新：发现新版就后台下载安装包，下载完直接启动安装。</summary>
+        /// <summary>启动后静默自动更新：发现新版就后台下载安装包，下载完且签名校验通过就启动安装。</summary>
         async void AutoUpdateSilent()
         {
             try
@@ -470,13 +470,14 @@ namespace LawDesktop
             catch { }
         }
 
-        // 自动更新「强制静默」：已下载就直接启动安装并退出，不再询问。
+        // 自动更新「强制静默」：已下载且签名校验通过就直接启动安装并退出，不再询问。
         void PromptInstall(string version, string setupPath)
         {
             try
             {
                 if (this.IsDisposed) return;
                 if (setupPath.IndexOf('"') >= 0 || setupPath.IndexOf('%') >= 0) { AppInfo.Log("install skipped: unsafe path"); return; }
+                if (!SetupSigned(setupPath)) { AppInfo.Log("install skipped: setup not signed by our publisher " + setupPath); return; }
                 try
                 {
                     string args = "/c start \"\" /wait \"" + setupPath + "\" & del /f /q \"" + setupPath + "\"";
@@ -528,7 +529,7 @@ namespace LawDesktop
             catch (Exception ex) { AppInfo.Log("check update FAILED " + ex.Message); }
         }
 
-        /// <summary>后台下载安装包并启动安装；下载失败可回退到浏览器下载。</summary>
+        /// <summary>后台下载安装包，签名校验通过后启动安装；下载失败可回退到浏览器下载。</summary>
         void DownloadAndRunSetup(string url, string version)
         {
             Form prog = new Form();
@@ -576,6 +577,11 @@ namespace LawDesktop
                             if (dr == DialogResult.Yes) { try { System.Diagnostics.Process.Start(AppInfo.Url("/download")); } catch { } }
                             return;
                         }
+                        if (!SetupSigned(dst))
+                        {
+                            MessageBox.Show("安装包签名校验失败，已取消更新。\n文件位置：" + dst, "律师办", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                            return;
+                        }
                         try
                         {
                             // 用 /DIR 把安装目录锁定在 exe 所在目录
@@ -590,6 +596,21 @@ namespace LawDesktop
             });
             th.IsBackground = true;
             th.Start();
+        }
+
+        /// <summary>安装包须带 Authenticode 签名，签名证书链有效，且与当前程序是同一发布者；
+        /// 任何一项不满足（包括当前程序本身没有签名）都不启动安装。</summary>
+        static bool SetupSigned(string path)
+        {
+            try
+            {
+                var own = new System.Security.Cryptography.X509Certificates.X509Certificate2(
+                    System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(Application.ExecutablePath));
+                var got = new System.Security.Cryptography.X509Certificates.X509Certificate2(
+                    System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(path));
+                return got.Verify() && got.Subject == own.Subject;
+            }
+            catch { return false; }
         }
 
         void StartVersionCheck()

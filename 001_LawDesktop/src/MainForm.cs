@@ -323,7 +323,7 @@ namespace LawDesktop {
                     // containing '|' stays whole. Lines with an empty id are skipped.
                     string[] p = l.Split(new char[]{'|'}, 2);
                     if (p.Length == 2 && p[0].Trim().Length > 0) recents.Add(new string[]{p[0].Trim(), p[1].Trim()});
-                    if (recents.Count >= 3) break;
+                    if (recents.Count >= 5) break;
                 }
             } catch { }
         }

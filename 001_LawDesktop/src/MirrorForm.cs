@@ -329,7 +329,7 @@ namespace LawDesktop
 
         /// <summary>
         /// Flips the advanced tabs on and off. The minimum size is raised before growing and
-        /// lowered only after shrinking, so Height never falls below the current MinimumSize.
+        /// lowered before shrinking, so Height is never clamped by a stale MinimumSize.
         /// </summary>
         private void ToggleAdvanced()
         {
@@ -344,8 +344,8 @@ namespace LawDesktop
             }
             else
             {
-                Height = (int)(300 * S);
                 MinimumSize = new Size((int)(780 * S), (int)(260 * S));
+                Height = (int)(300 * S);
             }
         }
 
@@ -480,11 +480,12 @@ namespace LawDesktop
             restoreLastBtn.FlatAppearance.BorderColor = Color.FromArgb(203, 213, 225);
             restoreLastBtn.Click += async delegate
             {
-                // The list is cleared after the restore attempt whatever the outcome, so undo can
-                // be used only once.
-                await RestorePaths(lastDeleted, restoreLastBtn);
+                // The list is taken and cleared before the restore awaits, whatever the outcome, so
+                // undo can be used only once and a delete made meanwhile keeps its own undo list.
+                List<string> undo = new List<string>(lastDeleted);
                 lastDeleted.Clear();
-                restoreLastBtn.Enabled = false;
+                await RestorePaths(undo, restoreLastBtn);
+                restoreLastBtn.Enabled = lastDeleted.Count > 0;
             };
             bottom.Controls.Add(restoreLastBtn);
 
@@ -789,7 +790,9 @@ namespace LawDesktop
                 return;
             }
 
-            diffs = BuildDiffs(json);
+            List<DiffRow> built = BuildDiffs(json);
+            if (built == null) { diffHint.Text = "  检查失败：服务器返回的数据无法识别（可能未登录或网络中断）"; return; }
+            diffs = built;
             FillDiffList();
 
             // Only rows with a non-empty Status count as differences.
@@ -797,6 +800,8 @@ namespace LawDesktop
             diffHint.Text = "  关注 " + ids.Count + " 个案件，发现 " + changed + " 处差异（最近 " + cfg.FocusDays + " 天）";
         }
 
+        // null when the reply can't be read (an error text, a login page, a missing key), so a failed
+        // fetch is never shown as "no differences".
         private List<DiffRow> BuildDiffs(string json)
         {
             List<DiffRow> list = new List<DiffRow>();
@@ -805,9 +810,9 @@ namespace LawDesktop
                 JavaScriptSerializer ser = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
                 Dictionary<string, object> res = ser.Deserialize<Dictionary<string, object>>(json);
                 object pv;
-                if (!res.TryGetValue("procs", out pv)) return list;
+                if (!res.TryGetValue("procs", out pv)) return null;
                 Dictionary<string, object> procs = pv as Dictionary<string, object>;
-                if (procs == null) return list;
+                if (procs == null) return null;
 
                 foreach (KeyValuePair<string, object> kv in procs)
                 {
@@ -864,7 +869,7 @@ namespace LawDesktop
                     }
                 }
             }
-            catch { }
+            catch { return null; }
             return list;
         }
 
@@ -1534,28 +1539,29 @@ namespace LawDesktop
                     ShowUnsafeRootMessage(reason);
                     return;
                 }
-                // From here, cfg is updated before the resolved root is checked. A rejection after
-                // this point returns without saving, but the in-memory values stay changed.
-                cfg.Enabled = chkEnabled.Checked;
-                cfg.Root = PreviewCache.ResolveCacheRoot(normRoot);          // 盘符根目录会自动加「律师办缓存」
-                cfg.CheckMode = chkAutoCheck.Checked ? "auto" : "manual";
-                cfg.FocusDays = (int)numFocus.Value;
-                cfg.KeepOldDays = (int)numKeepDays.Value;
-                cfg.MaxOldGB = (int)numMaxGB.Value;
+                // cfg is updated only after the resolved root is checked, so a rejection leaves the
+                // live values as they were.
+                string root = PreviewCache.ResolveCacheRoot(normRoot);          // 盘符根目录会自动加「律师办缓存」
 
                 // An empty resolved root gets a plain "choose a directory" prompt. An unsafe one
                 // gets the network-drive warning.
-                if (string.IsNullOrEmpty(cfg.Root) || PreviewCache.IsUnsafeCacheRoot(cfg.Root, MappedRootForSafetyCheck(), out reason))
+                if (string.IsNullOrEmpty(root) || PreviewCache.IsUnsafeCacheRoot(root, MappedRootForSafetyCheck(), out reason))
                 {
-                    if (!string.IsNullOrEmpty(cfg.Root))
+                    if (!string.IsNullOrEmpty(root))
                     {
-                        AppInfo.Log("local dossier root REJECTED (settings, resolved): " + cfg.Root + " -> " + reason);
+                        AppInfo.Log("local dossier root REJECTED (settings, resolved): " + root + " -> " + reason);
                         ShowUnsafeRootMessage(reason);
                         return;
                     }
                     MessageBox.Show("请选择本地目录。", "律师办");
                     return;
                 }
+                cfg.Enabled = chkEnabled.Checked;
+                cfg.Root = root;
+                cfg.CheckMode = chkAutoCheck.Checked ? "auto" : "manual";
+                cfg.FocusDays = (int)numFocus.Value;
+                cfg.KeepOldDays = (int)numKeepDays.Value;
+                cfg.MaxOldGB = (int)numMaxGB.Value;
                 txtRoot.Text = cfg.Root;
                 cfg.RootConfigured = true;
                 try { Directory.CreateDirectory(cfg.Root); } catch { }

@@ -17,6 +17,7 @@ namespace LawSetup
         public const string MainExe = "律师办.exe";
 
         private static string _installDir;
+        private static bool _deleteOnExit;
 
         [STAThread]
         private static int Main(string[] args)
@@ -35,7 +36,9 @@ namespace LawSetup
 
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            using (var f = new UninstallForm()) { Application.Run(f); return f.ExitCode; }
+            // The interactive run schedules the folder deletion only once its window has closed,
+            // so the batch never runs while this exe still holds its folder.
+            using (var f = new UninstallForm()) { Application.Run(f); if (_deleteOnExit) ScheduleDeleteDir(_installDir); return f.ExitCode; }
         }
 
         public static string InstallDir { get { return _installDir; } }
@@ -43,7 +46,8 @@ namespace LawSetup
         /// <summary>
         /// Returns null on success or an exception message. Each step swallows its own errors so
         /// one failed shortcut or registry delete does not stop the rest; the folder deletion is
-        /// always scheduled last, after the app has been closed.
+        /// always scheduled last, after the app has been closed (by Main once the window closes,
+        /// when auto is false).
         /// </summary>
         public static string DoUninstall(bool deleteCache, bool auto)
         {
@@ -80,7 +84,7 @@ namespace LawSetup
                     RemoveCache();
                 }
 
-                ScheduleDeleteDir(_installDir);
+                if (auto) ScheduleDeleteDir(_installDir); else _deleteOnExit = true;
                 return null;
             }
             catch (Exception ex) { return ex.Message; }
@@ -151,7 +155,18 @@ namespace LawSetup
                 string safeDir = (dir ?? "").Replace("%", "%%");
                 // The two-second timeout gives this process time to exit so its own exe and folder
                 // are no longer locked; "%~f0" makes the script delete itself last.
-                string content = "@echo off\r\ntimeout /t 2 /nobreak >nul\r\nrd /s /q \"" + safeDir + "\"\r\ndel /f /q \"%~f0\"\r\n";
+                string rd = "rd /s /q \"" + safeDir + "\"\r\n";
+                // A data folder still there is kept (the cache option was left unchecked): every
+                // other folder and file goes, and the install folder stays around it.
+                string keep = Path.Combine(dir ?? "", "data");
+                if (Directory.Exists(keep))
+                {
+                    rd = "";
+                    foreach (string d in Directory.GetDirectories(dir))
+                        if (!string.Equals(d, keep, StringComparison.OrdinalIgnoreCase)) rd += "rd /s /q \"" + d.Replace("%", "%%") + "\"\r\n";
+                    rd += "del /f /q \"" + Path.Combine(safeDir, "*") + "\"\r\n";
+                }
+                string content = "@echo off\r\ntimeout /t 2 /nobreak >nul\r\n" + rd + "del /f /q \"%~f0\"\r\n";
                 // Encoding.Default is the ANSI code page, which cmd reads batch files in; a path
                 // with characters outside that code page would not survive.
                 File.WriteAllText(tmp, content, System.Text.Encoding.Default);
@@ -241,6 +256,14 @@ namespace LawSetup
             CancelButton = btnCancel;
         }
 
+        protected override void OnFormClosing(FormClosingEventArgs e)
+        {
+            // Like Cancel, closing is refused while an uninstall is running, so the worker thread
+            // is never cut off midway.
+            if (busy) e.Cancel = true;
+            base.OnFormClosing(e);
+        }
+
         private void OnGo()
         {
             // After Finish the same button reads close/done and just closes the form.
@@ -284,7 +307,7 @@ namespace LawSetup
             else
             {
                 lblStatus.ForeColor = Color.FromArgb(22, 163, 74);
-                lblStatus.Text = "已卸载 ✓\u3000程序文件将在几秒内自动清除。";
+                lblStatus.Text = "已卸载 ✓\u3000关闭本窗口后，程序文件将在几秒内自动清除。";
                 btnGo.Text = "完成";
             }
         }

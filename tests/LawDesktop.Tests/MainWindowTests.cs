@@ -28,7 +28,7 @@ namespace LawDesktop.Tests {
             t.Start();
         }
 
-        static IEnumerable<Control> All(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x))); }
+        internal static IEnumerable<Control> All(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x))); }
 
         [Fact]
         public void SettingsOffersTheThreeFontStepsAndSavesTheChosenOne() {
@@ -87,6 +87,23 @@ namespace LawDesktop.Tests {
                 typeof(ListView).GetMethod("OnItemActivate", Any).Invoke(lv, new object[] { EventArgs.Empty });
                 Assert.Equal(2250, opened);
             }
+        }
+
+        [Fact]
+        public void UpdateStartsNoSetupThatOurPublisherDidNotSign() {
+            string bin = TestSite.NewTempDir(), calls = Path.Combine(bin, "calls.txt"), oldPath = Environment.GetEnvironmentVariable("PATH");
+            File.WriteAllText(Path.Combine(bin, "cmd.exe"), "#!/bin/sh\necho \"$@\" >> '" + calls + "'\n");
+            System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(bin, "cmd.exe")).WaitForExit();
+            string setup = Path.Combine(TestSite.NewTempDir(), "lawdesk-setup-9.9.9.exe");
+            File.WriteAllBytes(setup, new byte[400000]);
+            Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + oldPath);
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+            try {
+                using (MainForm f = new MainForm()) typeof(MainForm).GetMethod("PromptInstall", Any).Invoke(f, new object[] { "9.9.9", setup });
+                System.Threading.Thread.Sleep(500);
+                Assert.False(File.Exists(calls));
+                Assert.True(File.Exists(setup));
+            } finally { Environment.SetEnvironmentVariable("PATH", oldPath); }
         }
 
         [Fact]

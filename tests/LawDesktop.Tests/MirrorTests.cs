@@ -87,6 +87,36 @@ namespace LawDesktop.Tests {
         }
 
         [Fact]
+        public async Task CheckListsServerDifferencesAndReportsAnUnreadableReplyAsAFailure() {
+            VisitStore.Record(2250);
+            string reply = "ERR:TypeError: Failed to fetch";
+            using (MirrorForm m = new MirrorForm(new MirrorConfig { Root = TestSite.NewTempDir(), Enabled = true }, 1f, null, u => Task.FromResult(reply), null)) {
+                Label hint = (Label)Field(m, "diffHint");
+                await (Task)Call(m, "RunCheck");
+                Assert.StartsWith("  检查失败", hint.Text);
+                reply = "{\"ok\":true,\"procs\":{\"2250\":{\"name\":\"一审\",\"files\":[{\"rel\":\"起诉状.pdf\",\"path\":\"user_data/f1/案件电子卷宗/起诉状.pdf\",\"size\":3,\"mtime\":1765700000}]}}}";
+                await (Task)Call(m, "RunCheck");
+                Assert.Contains("发现 1 处差异", hint.Text);
+                Assert.Equal("缺失", ((ListView)Field(m, "diffList")).Items[0].Text);
+            }
+        }
+
+        [Fact]
+        public void RejectedRootLeavesTheLiveSettingsAsTheyWere() {
+            MirrorConfig cfg = new MirrorConfig { Root = TestSite.NewTempDir() };
+            string root = cfg.Root;
+            using (MirrorForm m = new MirrorForm(cfg, 1f, null, null, null)) {
+                ((TextBox)Field(m, "txtRoot")).Text = "";
+                ((CheckBox)Field(m, "chkEnabled")).Checked = true;
+                MainWindowTests.OnDialog(d => d.Close());
+                Button save = MainWindowTests.All(m).OfType<Button>().Single(b => b.Text == "保存设置");
+                typeof(Button).GetMethod("OnClick", Any).Invoke(save, new object[] { EventArgs.Empty });
+            }
+            Assert.Equal(root, cfg.Root);
+            Assert.False(cfg.Enabled);
+        }
+
+        [Fact]
         public void CleanOldRemovesByAgeThenBySize() {
             MirrorConfig cfg = new MirrorConfig { Root = TestSite.NewTempDir() };
             string dir = Path.Combine(cfg.Root, MirrorService.OldFolderName, "a");
