@@ -558,6 +558,7 @@ namespace LawDesktop
             // its space and the tree fills the rest.
             dlg.Controls.SetChildIndex(treeView, 0);
             dlg.ShowDialog(this);
+            dlg.Dispose();
         }
 
         private void LoadDeleteTree(TreeView tree)

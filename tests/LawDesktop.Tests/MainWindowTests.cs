@@ -17,7 +17,7 @@ namespace LawDesktop.Tests {
 
         /// <summary>Runs act on the next modal form that opens (a dialog or a message box), from a timer its
         /// modal loop pumps.</summary>
-        internal static void OnDialog(Action<Form> act) {
+        internal static Timer OnDialog(Action<Form> act) {
             Timer t = new Timer { Interval = 100 };
             t.Tick += delegate {
                 Form d = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Modal);
@@ -26,6 +26,7 @@ namespace LawDesktop.Tests {
                 act(d);
             };
             t.Start();
+            return t;
         }
 
         internal static IEnumerable<Control> All(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x))); }
@@ -86,6 +87,28 @@ namespace LawDesktop.Tests {
                 lv.Items[0].Selected = true;
                 typeof(ListView).GetMethod("OnItemActivate", Any).Invoke(lv, new object[] { EventArgs.Empty });
                 Assert.Equal(2250, opened);
+            }
+        }
+
+        [Fact]
+        public void StartUsesATempProfileWhenTheDataFolderHasNoRoomForOne() {
+            string udf = Path.Combine(AppInfo.DataDir, "WebView2"), kept = udf + ".kept";
+            if (Directory.Exists(udf)) Directory.Move(udf, kept);
+            File.WriteAllText(udf, "");
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+            MainForm f = new MainForm();
+            string failed = null;
+            Timer closer = OnDialog(d => { failed = d.Text; d.Close(); });
+            try {
+                typeof(MainForm).GetMethod("InitAsync", Any).Invoke(f, null);
+                for (int i = 0; i < 300 && failed == null && typeof(MainForm).GetField("env", Any).GetValue(f) == null; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(100); }
+                Assert.Null(failed);
+                Assert.NotNull(typeof(MainForm).GetField("env", Any).GetValue(f));
+            } finally {
+                closer.Stop();
+                f.Dispose();
+                File.Delete(udf);
+                if (Directory.Exists(kept)) Directory.Move(kept, udf);
             }
         }
 
