@@ -81,7 +81,7 @@ partial class MainForm : Form
                 "这个目录会同时作为「本地映射 / 本地卷宗」的根目录（预览缓存与整案缓存共用同一棵树）。\n\n"
                 + "原目录：" + mirrorCfg.Root + "\n新目录：" + resolved + "\n\n"
                 + "已有缓存文件不会自动搬移。确认更换？",
-                "norbevik", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation);
+                AppInfo.Name, MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation);
             if (ok != DialogResult.OK) return false;
         }
 
@@ -178,7 +178,7 @@ partial class MainForm : Form
     private void ShowCacheDirOnboarding(IWin32Window owner = null)
     {
         Form f = new Form();
-        f.Text = "norbevik";
+        f.Text = AppInfo.Name;
         f.Width = (int)(620 * uiScale);
         f.Height = (int)(520 * uiScale);
         f.StartPosition = FormStartPosition.CenterParent;
@@ -378,7 +378,7 @@ partial class MainForm : Form
             string p = tab == null ? "" : (tab.PreviewLocalPath ?? "");
             if (string.IsNullOrEmpty(p) || !File.Exists(p))
             {
-                MessageBox.Show("本地缓存文件不存在（可能已被清理）。", "norbevik");
+                MessageBox.Show("本地缓存文件不存在（可能已被清理）。", AppInfo.Name);
                 return;
             }
             Process.Start("explorer.exe", "/select,\"" + p + "\"");

@@ -300,7 +300,7 @@ namespace LawDesktop
             cAuto.Margin = new Padding(0, (int)(4 * this.uiScale), 0, (int)(4 * this.uiScale));
             addFull(cAuto);
             Label lInfo = new Label();
-            lInfo.Text = "当前版本：3.18.32    数据目录：" + AppInfo.DataDir;
+            lInfo.Text = "当前版本：" + AppInfo.Version + "    数据目录：" + AppInfo.DataDir;
             lInfo.ForeColor = Color.Gray;
             lInfo.AutoSize = true;
             lInfo.Margin = new Padding(0, (int)(2 * this.uiScale), 0, (int)(6 * this.uiScale));

@@ -104,7 +104,7 @@ namespace LawDesktop {
         /// Response streams opened for preview caching are kept here so they can be reached later,
         /// for example to close them when caching is cancelled.
         /// </summary>
-        readonly List<System.IO.Stream> previewResponseStreams = new List<System.IO.Stream>();
+        readonly List<Stream> previewResponseStreams = new List<Stream>();
         readonly Dictionary<string, DateTime> previewValidatedAt = new Dictionary<string, DateTime>();
         string firmId = "";
         /// <summary>
@@ -127,7 +127,7 @@ namespace LawDesktop {
         /// saved bounds, zoom and width are applied to them.
         /// </summary>
         public MainForm() {
-            Text = "律师办 3.18.32";
+            Text = "律师办 " + AppInfo.Version;
             try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
             // 关键：不用 WinForms 的 DPI 自动缩放（它会重算每个控件大小并抖动布局）
             // 只读取 DPI，再把控件尺寸乘以 uiScale
@@ -238,7 +238,7 @@ namespace LawDesktop {
             LayoutWeb();
             StringBuilder sb = new StringBuilder();
             sb.Append("{\n");
-            sb.Append("  \"version\": \"3.18.32\",\n");
+            sb.Append("  \"version\": \"" + AppInfo.Version + "\",\n");
             sb.Append("  \"dpi\": " + uiScale.ToString("0.00") + ",\n");
             Rectangle wa = Screen.PrimaryScreen.WorkingArea;
             sb.Append("  \"screen\": {\"w\": " + wa.Width + ", \"h\": " + wa.Height + "},\n");
