@@ -311,35 +311,35 @@ namespace LawDesktop
             MapSettings mapS = MapSettings.Load();
             // With no saved user, the Windows login name is offered.
             if (string.IsNullOrEmpty(mapS.User)) mapS.User = Environment.UserName;
-            TextBox mt1 = new TextBox();
-            mt1.Text = mapS.Url;
-            mt1.Width = (int)(300 * this.uiScale);
-            mt1.Margin = new Padding(0, 0, (int)(8 * this.uiScale), (int)(6 * this.uiScale));
-            Label lDs = new Label();
-            lDs.Text = "盘符："; lDs.AutoSize = true;
-            lDs.Margin = new Padding(0, (int)(6 * this.uiScale), (int)(4 * this.uiScale), (int)(6 * this.uiScale));
-            TextBox mt1b = new TextBox();
-            mt1b.Text = mapS.Drive;
-            mt1b.Width = (int)(64 * this.uiScale);
-            mt1b.Margin = new Padding(0, 0, 0, (int)(6 * this.uiScale));
-            int rUrl = addRow("网盘地址：", mt1);
-            tp.GetControlFromPosition(1, rUrl).Controls.Add(lDs);
-            tp.GetControlFromPosition(1, rUrl).Controls.Add(mt1b);
-            TextBox mt2 = new TextBox();
-            mt2.Text = mapS.User;
-            mt2.Width = (int)(150 * this.uiScale);
-            mt2.Margin = new Padding(0, 0, (int)(8 * this.uiScale), (int)(6 * this.uiScale));
-            Label lM2 = new Label();
-            lM2.Text = "密码："; lM2.AutoSize = true;
-            lM2.Margin = new Padding(0, (int)(6 * this.uiScale), (int)(4 * this.uiScale), (int)(6 * this.uiScale));
-            TextBox mt3 = new TextBox();
-            mt3.Text = mapS.Password;
-            mt3.UseSystemPasswordChar = true;
-            mt3.Width = (int)(180 * this.uiScale);
-            mt3.Margin = new Padding(0, 0, 0, (int)(6 * this.uiScale));
-            int rMAcc = addRow("网盘账号：", mt2);
-            tp.GetControlFromPosition(1, rMAcc).Controls.Add(lM2);
-            tp.GetControlFromPosition(1, rMAcc).Controls.Add(mt3);
+            TextBox tMapUrl = new TextBox();
+            tMapUrl.Text = mapS.Url;
+            tMapUrl.Width = (int)(300 * this.uiScale);
+            tMapUrl.Margin = new Padding(0, 0, (int)(8 * this.uiScale), (int)(6 * this.uiScale));
+            Label lMapDrive = new Label();
+            lMapDrive.Text = "盘符："; lMapDrive.AutoSize = true;
+            lMapDrive.Margin = new Padding(0, (int)(6 * this.uiScale), (int)(4 * this.uiScale), (int)(6 * this.uiScale));
+            TextBox tMapDrive = new TextBox();
+            tMapDrive.Text = mapS.Drive;
+            tMapDrive.Width = (int)(64 * this.uiScale);
+            tMapDrive.Margin = new Padding(0, 0, 0, (int)(6 * this.uiScale));
+            int rUrl = addRow("网盘地址：", tMapUrl);
+            tp.GetControlFromPosition(1, rUrl).Controls.Add(lMapDrive);
+            tp.GetControlFromPosition(1, rUrl).Controls.Add(tMapDrive);
+            TextBox tMapUser = new TextBox();
+            tMapUser.Text = mapS.User;
+            tMapUser.Width = (int)(150 * this.uiScale);
+            tMapUser.Margin = new Padding(0, 0, (int)(8 * this.uiScale), (int)(6 * this.uiScale));
+            Label lMapPassword = new Label();
+            lMapPassword.Text = "密码："; lMapPassword.AutoSize = true;
+            lMapPassword.Margin = new Padding(0, (int)(6 * this.uiScale), (int)(4 * this.uiScale), (int)(6 * this.uiScale));
+            TextBox tMapPassword = new TextBox();
+            tMapPassword.Text = mapS.Password;
+            tMapPassword.UseSystemPasswordChar = true;
+            tMapPassword.Width = (int)(180 * this.uiScale);
+            tMapPassword.Margin = new Padding(0, 0, 0, (int)(6 * this.uiScale));
+            int rMAcc = addRow("网盘账号：", tMapUser);
+            tp.GetControlFromPosition(1, rMAcc).Controls.Add(lMapPassword);
+            tp.GetControlFromPosition(1, rMAcc).Controls.Add(tMapPassword);
             Label lMapStatus = new Label();
             lMapStatus.Text = MapFix.Status(mapS);
             lMapStatus.ForeColor = Color.DimGray;
@@ -349,7 +349,7 @@ namespace LawDesktop
             Button bMapFix = mkBtn("修复映射盘", 120, 28);
             bMapFix.Click += delegate(object s2, EventArgs e2)
             {
-                MapSettings tmp = new MapSettings { Url = mt1.Text.Trim(), Drive = mt1b.Text.Trim(), User = mt2.Text.Trim(), Password = mt3.Text };
+                MapSettings tmp = new MapSettings { Url = tMapUrl.Text.Trim(), Drive = tMapDrive.Text.Trim(), User = tMapUser.Text.Trim(), Password = tMapPassword.Text };
                 // Repair saves the values on screen first, even if the dialog is later cancelled.
                 tmp.Save();
                 bMapFix.Enabled = false; bMapFix.Text = "修复中…";
@@ -362,7 +362,7 @@ namespace LawDesktop
             Button bDiag = mkBtn("诊断", 80, 28);
             bDiag.Click += delegate(object s2, EventArgs e2)
             {
-                string r = MapFix.Diagnose(new MapSettings { Url = mt1.Text.Trim(), Drive = mt1b.Text.Trim(), User = mt2.Text.Trim(), Password = mt3.Text });
+                string r = MapFix.Diagnose(new MapSettings { Url = tMapUrl.Text.Trim(), Drive = tMapDrive.Text.Trim(), User = tMapUser.Text.Trim(), Password = tMapPassword.Text });
                 MessageBox.Show(r, "映射盘诊断");
             };
             addFull(bMapFix);
@@ -372,47 +372,47 @@ namespace LawDesktop
             // ---- AI 识别（邮寄单 / 妥投单） -------------------------
             mkSection("AI 识别（邮寄单 / 妥投单）");
             AiSettings ai = AiSettings.Load();
-            TextBox ta1 = new TextBox();
-            ta1.Text = ai.ApiKey;
-            ta1.UseSystemPasswordChar = true;
-            ta1.Width = (int)(300 * this.uiScale);
-            ta1.Margin = new Padding(0, 0, (int)(8 * this.uiScale), (int)(6 * this.uiScale));
+            TextBox tAiKey = new TextBox();
+            tAiKey.Text = ai.ApiKey;
+            tAiKey.UseSystemPasswordChar = true;
+            tAiKey.Width = (int)(300 * this.uiScale);
+            tAiKey.Margin = new Padding(0, 0, (int)(8 * this.uiScale), (int)(6 * this.uiScale));
             // 眼睛：能看见密钥
             Button bShow = mkBtn("显示", 64, 0);
             bShow.Click += delegate(object s2, EventArgs e2)
             {
-                ta1.UseSystemPasswordChar = !ta1.UseSystemPasswordChar;
-                bShow.Text = ta1.UseSystemPasswordChar ? "显示" : "隐藏";
+                tAiKey.UseSystemPasswordChar = !tAiKey.UseSystemPasswordChar;
+                bShow.Text = tAiKey.UseSystemPasswordChar ? "显示" : "隐藏";
             };
-            int rKey = addRow("DeepSeek API Key：", ta1);
+            int rKey = addRow("DeepSeek API Key：", tAiKey);
             tp.GetControlFromPosition(1, rKey).Controls.Add(bShow);
-            Label lk = new Label();
-            lk.Text = "密钥只存本机（DPAPI 加密），不经过服务器；识别与查签都在本机调用";
-            lk.ForeColor = Color.Gray;
-            lk.AutoSize = true;
-            lk.Margin = new Padding(0, (int)(2 * this.uiScale), 0, (int)(4 * this.uiScale));
-            addFull(lk);
-            TextBox ta2 = new TextBox();
-            ta2.Text = ai.BaseUrl;
-            ta2.Width = (int)(300 * this.uiScale);
-            ta2.Margin = new Padding(0, 0, (int)(8 * this.uiScale), (int)(6 * this.uiScale));
-            Label lm = new Label();
-            lm.Text = "模型："; lm.AutoSize = true;
-            lm.Margin = new Padding(0, (int)(6 * this.uiScale), (int)(4 * this.uiScale), (int)(6 * this.uiScale));
-            TextBox ta3 = new TextBox();
-            ta3.Text = ai.Model;
-            ta3.Width = (int)(140 * this.uiScale);
-            ta3.Margin = new Padding(0, 0, 0, (int)(6 * this.uiScale));
-            int rApi = addRow("接口地址：", ta2);
-            tp.GetControlFromPosition(1, rApi).Controls.Add(lm);
-            tp.GetControlFromPosition(1, rApi).Controls.Add(ta3);
+            Label lAiKeyHint = new Label();
+            lAiKeyHint.Text = "密钥只存本机（DPAPI 加密），不经过服务器；识别与查签都在本机调用";
+            lAiKeyHint.ForeColor = Color.Gray;
+            lAiKeyHint.AutoSize = true;
+            lAiKeyHint.Margin = new Padding(0, (int)(2 * this.uiScale), 0, (int)(4 * this.uiScale));
+            addFull(lAiKeyHint);
+            TextBox tAiBaseUrl = new TextBox();
+            tAiBaseUrl.Text = ai.BaseUrl;
+            tAiBaseUrl.Width = (int)(300 * this.uiScale);
+            tAiBaseUrl.Margin = new Padding(0, 0, (int)(8 * this.uiScale), (int)(6 * this.uiScale));
+            Label lAiModel = new Label();
+            lAiModel.Text = "模型："; lAiModel.AutoSize = true;
+            lAiModel.Margin = new Padding(0, (int)(6 * this.uiScale), (int)(4 * this.uiScale), (int)(6 * this.uiScale));
+            TextBox tAiModel = new TextBox();
+            tAiModel.Text = ai.Model;
+            tAiModel.Width = (int)(140 * this.uiScale);
+            tAiModel.Margin = new Padding(0, 0, 0, (int)(6 * this.uiScale));
+            int rApi = addRow("接口地址：", tAiBaseUrl);
+            tp.GetControlFromPosition(1, rApi).Controls.Add(lAiModel);
+            tp.GetControlFromPosition(1, rApi).Controls.Add(tAiModel);
             Button btest = mkBtn("测试连接", 110, 28);
             btest.Click += delegate(object s2, EventArgs e2)
             {
                 // The test saves key, address and model before calling, so the saved settings
                 // change even without pressing Save.
                 AiSettings tmp = AiSettings.Load();
-                tmp.ApiKey = ta1.Text.Trim(); tmp.BaseUrl = ta2.Text.Trim(); tmp.Model = ta3.Text.Trim();
+                tmp.ApiKey = tAiKey.Text.Trim(); tmp.BaseUrl = tAiBaseUrl.Text.Trim(); tmp.Model = tAiModel.Text.Trim();
                 tmp.Save();
                 btest.Enabled = false; btest.Text = "测试中…";
                 // The request runs off the UI thread; results come back through BeginInvoke, and
@@ -474,15 +474,15 @@ namespace LawDesktop
                     if (wantAuto != IsAutoStart()) SetAutoStart(wantAuto);
                     MapSettings tmp = new MapSettings
                     {
-                        Url = mt1.Text.Trim(), Drive = mt1b.Text.Trim(),
-                        User = mt2.Text.Trim(), Password = mt3.Text
+                        Url = tMapUrl.Text.Trim(), Drive = tMapDrive.Text.Trim(),
+                        User = tMapUser.Text.Trim(), Password = tMapPassword.Text
                     };
                     tmp.Save();
                     AiSettings ais = new AiSettings
                     {
-                        ApiKey = ta1.Text.Trim(),
-                        BaseUrl = string.IsNullOrEmpty(ta2.Text.Trim()) ? "https://api.deepseek.com" : ta2.Text.Trim(),
-                        Model = string.IsNullOrEmpty(ta3.Text.Trim()) ? "deepseek-flash" : ta3.Text.Trim()
+                        ApiKey = tAiKey.Text.Trim(),
+                        BaseUrl = string.IsNullOrEmpty(tAiBaseUrl.Text.Trim()) ? "https://api.deepseek.com" : tAiBaseUrl.Text.Trim(),
+                        Model = string.IsNullOrEmpty(tAiModel.Text.Trim()) ? "deepseek-flash" : tAiModel.Text.Trim()
                     };
                     ais.Save();
                     // Any exception in these steps stops the save at that point, so settings saved
@@ -599,15 +599,15 @@ namespace LawDesktop
                     // because resolving a drive root adds a subfolder, and the final path must
                     // also pass the unsafe check before it is saved.
                     string resolved = PreviewCache.ResolveCacheRoot(fd.SelectedPath);
-                    string bad2 = "";
+                    string badResolved = "";
                     // An empty resolved path is refused without a message; only a non-empty unsafe
                     // path gets the warning.
-                    if (string.IsNullOrEmpty(resolved) || PreviewCache.IsUnsafeCacheRoot(resolved, LoadLocalRoot(), out bad2))
+                    if (string.IsNullOrEmpty(resolved) || PreviewCache.IsUnsafeCacheRoot(resolved, LoadLocalRoot(), out badResolved))
                     {
                         if (!string.IsNullOrEmpty(resolved))
                         {
-                            AppInfo.Log("cache root REJECTED (resolved, unsafe): " + resolved + " -> " + bad2);
-                            ShowUnsafeCacheRootMessage(bad2);
+                            AppInfo.Log("cache root REJECTED (resolved, unsafe): " + resolved + " -> " + badResolved);
+                            ShowUnsafeCacheRootMessage(badResolved);
                         }
                         this.previewRootDeclined = true;
                         return "";
