@@ -27,9 +27,8 @@ namespace LawDesktop {
             try
             {
                 AiSettings cfg = AiSettings.Load();
-                string prompt = MailAiCore.OcrPrompt;
                 // The 90-second timeout covers both connecting and reading the AI reply.
-                string body = MailAiCore.CallVision(cfg, dataUrl, prompt, 90);
+                string body = MailAiCore.CallVision(cfg, dataUrl, MailAiCore.OcrPrompt, 90);
                 // Spaces are removed before validating, so a number read with spaces still matches
                 // the formats.
                 string no = MailAiCore.Field(body, "tracking_no").Replace(" ", "");

@@ -135,8 +135,7 @@ namespace LawDesktop
                 // 只有坏了才动（X: 已挂上就不打扰）
                 if (!string.IsNullOrEmpty(cfg.Password) && !Directory.Exists(cfg.Drive + "\\"))
                 {
-                    string r = Repair(cfg);
-                    AppInfo.Log("map watchdog: " + r);
+                    AppInfo.Log("map watchdog: " + Repair(cfg));
                 }
             }
             catch (Exception ex) { AppInfo.Log("map watchdog FAILED " + ex.Message); }
