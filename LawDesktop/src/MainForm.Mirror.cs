@@ -112,7 +112,7 @@ namespace LawDesktop
         async Task<string> CookieHeaderAsync(CoreWebView2 core)
         {
             if (core == null) return "";
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             var cookies = await core.CookieManager.GetCookiesAsync(AppInfo.Url("/"));
             // Builds a header like "a=1; b=2; " with a trailing separator, which servers accept.
             foreach (CoreWebView2Cookie c in cookies) sb.Append(c.Name).Append('=').Append(c.Value).Append("; ");
@@ -286,9 +286,9 @@ namespace LawDesktop
             string json;
             try
             {
-                const string TD_JS =
+                const string deadlinesJs =
                     "(async()=>{try{const r=await fetch('/api/my_deadlines',{credentials:'same-origin',cache:'no-store'});return await r.text();}catch(e){return 'ERR:'+e;}})()";
-                string cdp = "{\"expression\":" + JsonStr(TD_JS) + ",\"awaitPromise\":true,\"returnByValue\":true}";
+                string cdp = "{\"expression\":" + JsonStr(deadlinesJs) + ",\"awaitPromise\":true,\"returnByValue\":true}";
                 string resp = await active.View.CoreWebView2.CallDevToolsProtocolMethodAsync("Runtime.evaluate", cdp);
                 json = ExtractJsonString(resp, "value");
             }
@@ -364,11 +364,11 @@ namespace LawDesktop
                 return;
             }
 
-            const string JS_MF =
+            const string manifestJs =
                 "(async()=>{try{const r=await fetch('MANIFEST_PATH',{credentials:'same-origin',cache:'no-store'});return await r.text();}catch(e){return 'ERR:'+e;}})()";
             // manifestPath is built only from a fixed prefix and digits matched above, so it
             // cannot break the quoted string in the script.
-            string jsMf = JS_MF.Replace("MANIFEST_PATH", manifestPath);
+            string jsMf = manifestJs.Replace("MANIFEST_PATH", manifestPath);
             string mfCdp = "{\"expression\":" + JsonStr(jsMf) + ",\"awaitPromise\":true,\"returnByValue\":true}";
             string mfResp, mfJson;
             try
@@ -485,8 +485,7 @@ namespace LawDesktop
                     }
                     catch { }
 
-                    string dlRel = relPath;
-                    string dlUrl = "/download_file?path=" + Uri.EscapeDataString(dlRel) + "&action=download";
+                    string dlUrl = "/download_file?path=" + Uri.EscapeDataString(relPath) + "&action=download";
 
                     bool ok = await DownloadOneAsync(dlUrl, target);
                     // if size mismatch, drop the file and retry once
@@ -552,12 +551,12 @@ namespace LawDesktop
         }
 
         // Best-effort: find the "path" value (unescaped) for a given rel entry in the manifest JSON.
-        static string relPathForDownload(string rel, string procName, string manifestJson)
+        static string RelPathForDownload(string rel, string procName, string manifestJson)
         {
             try
             {
-                System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Regex.Match(
-                    manifestJson, "\"rel\":\"" + System.Text.RegularExpressions.Regex.Escape(rel.Replace("\\", "\\\\")) + "\",\"path\":\"([^\"]+)\"");
+                Match m = Regex.Match(
+                    manifestJson, "\"rel\":\"" + Regex.Escape(rel.Replace("\\", "\\\\")) + "\",\"path\":\"([^\"]+)\"");
                 if (m.Success) return m.Groups[1].Value.Replace("\\\\", "\\");
             }
             catch { }
