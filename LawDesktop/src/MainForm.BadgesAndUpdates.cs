@@ -28,20 +28,20 @@ namespace LawDesktop
                 }
                 string local = PathUtil.MapToLocal(root, relPath);
                 AppInfo.Log("reveal rel=" + relPath + " -> " + local);
-                if (System.IO.File.Exists(local))
+                if (File.Exists(local))
                 {
                     System.Diagnostics.Process.Start("explorer.exe", "/select,\"" + local + "\"");
                     return;
                 }
-                if (System.IO.Directory.Exists(System.IO.Path.GetDirectoryName(local)))
+                if (Directory.Exists(Path.GetDirectoryName(local)))
                 {
-                    System.Diagnostics.Process.Start("explorer.exe", "\"" + System.IO.Path.GetDirectoryName(local) + "\"");
+                    System.Diagnostics.Process.Start("explorer.exe", "\"" + Path.GetDirectoryName(local) + "\"");
                     return;
                 }
                 MessageBox.Show("本地找不到这个文件：\n" + local + "\n\n可能原因：\n· 这是服务器上的文件，映射盘还没同步下来（刷新一下盘符）\n· 文件名被改过\n· 映射盘已断开", "律师办",
                     MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
-            catch (Exception exx) { AppInfo.Log("reveal FAILED " + exx.Message); }
+            catch (Exception ex) { AppInfo.Log("reveal FAILED " + ex.Message); }
         }
 
         async void OpenCurrentProcFolder()
@@ -316,7 +316,7 @@ namespace LawDesktop
                 // 角标缓存到本地
                 try
                 {
-                    string cache = System.IO.Path.Combine(AppInfo.DataDir, "badges.json");
+                    string cache = Path.Combine(AppInfo.DataDir, "badges.json");
                     File.WriteAllText(cache, "{\"overdue\":" + side.Overdue + ",\"today\":" + side.Today + ",\"soon\":" + side.Soon
                         + ",\"verify\":" + side.Verify + ",\"user\":" + JsonStr(side.UserText) + ",\"at\":\"" + DateTime.Now.ToString("HH:mm:ss") + "\"}", Encoding.UTF8);
                 }
@@ -334,7 +334,7 @@ namespace LawDesktop
                 if (DateTime.Now.Hour >= 9 && lastDailyNotify != today && side.Overdue >= 0)
                 {
                     lastDailyNotify = today;
-                    try { File.WriteAllText(System.IO.Path.Combine(AppInfo.DataDir, "notify-date.txt"), today, Encoding.UTF8); } catch { }
+                    try { File.WriteAllText(Path.Combine(AppInfo.DataDir, "notify-date.txt"), today, Encoding.UTF8); } catch { }
                     if (side.Overdue > 0 || side.Today > 0)
                         Notify("今日待办：超期 " + side.Overdue + " 条 · 今日到期 " + side.Today + " 条",
                                "7 天内开庭/听证 " + side.Soon + " 条，待核实 " + side.Verify + " 条。点此回到律师办。");
@@ -409,7 +409,7 @@ namespace LawDesktop
                     string url = AppInfo.Url("/api/desktop/version");
                     using (System.Net.WebClient wc = new System.Net.WebClient())
                     {
-                        wc.Encoding = System.Text.Encoding.UTF8;
+                        wc.Encoding = Encoding.UTF8;
                         wc.Headers.Add("Cache-Control", "no-cache");
                         return wc.DownloadString(url);
                     }
@@ -430,8 +430,8 @@ namespace LawDesktop
                 string setup = GetStr(json, "setup");
                 if (string.IsNullOrEmpty(latest) || latest == AppInfo.Version) return;
                 if (string.IsNullOrEmpty(setup)) { CheckUpdate(false); return; }
-                string dst = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "lawdesk-setup-" + latest + ".exe");
-                if (!System.IO.File.Exists(dst) || new System.IO.FileInfo(dst).Length < 307200)
+                string dst = Path.Combine(Path.GetTempPath(), "lawdesk-setup-" + latest + ".exe");
+                if (!File.Exists(dst) || new FileInfo(dst).Length < 307200)
                 {
                     System.Threading.Tasks.Task.Run(delegate
                     {
@@ -447,7 +447,7 @@ namespace LawDesktop
                         catch (Exception ex) { AppInfo.Log("auto download FAILED " + ex.Message); }
                     }).ContinueWith(delegate
                     {
-                        try { if (System.IO.File.Exists(dst) && new System.IO.FileInfo(dst).Length > 307200) this.BeginInvoke((Action)delegate { PromptInstall(latest, dst); }); }
+                        try { if (File.Exists(dst) && new FileInfo(dst).Length > 307200) this.BeginInvoke((Action)delegate { PromptInstall(latest, dst); }); }
                         catch { }
                     });
                     return;
@@ -461,9 +461,9 @@ namespace LawDesktop
         {
             try
             {
-                foreach (string f in System.IO.Directory.GetFiles(System.IO.Path.GetTempPath(), "lawdesk-setup-*.exe"))
+                foreach (string f in Directory.GetFiles(Path.GetTempPath(), "lawdesk-setup-*.exe"))
                 {
-                    try { if (DateTime.Now - System.IO.File.GetLastWriteTime(f) > TimeSpan.FromDays(2)) System.IO.File.Delete(f); }
+                    try { if (DateTime.Now - File.GetLastWriteTime(f) > TimeSpan.FromDays(2)) File.Delete(f); }
                     catch { }
                 }
             }
@@ -548,7 +548,7 @@ namespace LawDesktop
             bar.Minimum = 0; bar.Maximum = 100;
             prog.Controls.Add(bar);
             prog.Show();
-            string dst = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "lawdesk-setup-" + version + ".exe");
+            string dst = Path.Combine(Path.GetTempPath(), "lawdesk-setup-" + version + ".exe");
             System.Threading.Thread th = new System.Threading.Thread(delegate()
             {
                 string err = null;
@@ -585,7 +585,7 @@ namespace LawDesktop
                         try
                         {
                             // 用 /DIR 把安装目录锁定在 exe 所在目录
-                            string args = "/DIR=\"" + AppInfo.BaseDir.TrimEnd(System.IO.Path.DirectorySeparatorChar) + "\"";
+                            string args = "/DIR=\"" + AppInfo.BaseDir.TrimEnd(Path.DirectorySeparatorChar) + "\"";
                             System.Diagnostics.Process.Start(dst, args);
                             Application.Exit();
                         }

@@ -55,7 +55,7 @@ namespace LawDesktop
             {
                 // Without an active view with a ready core, nothing is captured and false is
                 // returned.
-                Microsoft.Web.WebView2.Core.CoreWebView2 core = active != null && active.View != null ? active.View.CoreWebView2 : null;
+                CoreWebView2 core = active != null && active.View != null ? active.View.CoreWebView2 : null;
                 if (core == null) return false;
                 core.Navigate(url);  // 导航而非 SetSource：程序页要当自身 URL 来源
                 // Waits up to 40 × 500 ms = 20 s for the source to match. Only the last 20
@@ -71,9 +71,9 @@ namespace LawDesktop
                 if (!string.IsNullOrEmpty(injectJs)) { try { await core.ExecuteScriptAsync(injectJs); await System.Threading.Tasks.Task.Delay(1200); } catch { } }
                 string path = Path.Combine(ShotMode.Dir, file);
                 // FileMode.Create overwrites an earlier shot of the same name.
-                using (System.IO.FileStream fs = new System.IO.FileStream(path, System.IO.FileMode.Create))
+                using (FileStream fs = new FileStream(path, FileMode.Create))
                 {
-                    await core.CapturePreviewAsync(Microsoft.Web.WebView2.Core.CoreWebView2CapturePreviewImageFormat.Png, fs);
+                    await core.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, fs);
                 }
                 AppInfo.Log("shot saved " + file); return true;
             }
