@@ -232,15 +232,15 @@ namespace LawDesktop
             {
                 string udf = Path.Combine(AppInfo.DataDir, "WebView2");
                 try { Directory.CreateDirectory(udf); } catch { }
-                bool _udfOk = true;
+                bool udfOk = true;
                 // If the environment cannot use the data folder under DataDir, a second attempt
                 // uses a folder under TEMP. A failure there reaches the outer catch.
                 try { env = await CoreWebView2Environment.CreateAsync(null, udf, null); }
-                catch (Exception _e) {
-                    _udfOk = false;
-                    AppInfo.Log("WebView2 数据目录失败(" + udf + "): " + _e.Message + " -> 改用 TEMP");
+                catch (Exception ex) {
+                    udfOk = false;
+                    AppInfo.Log("WebView2 数据目录失败(" + udf + "): " + ex.Message + " -> 改用 TEMP");
                 }
-                if (!_udfOk) {
+                if (!udfOk) {
                     string udf2 = Path.Combine(Path.GetTempPath(), "LawDesktop", "WebView2");
                     Directory.CreateDirectory(udf2);
                     env = await CoreWebView2Environment.CreateAsync(null, udf2, null);
@@ -264,7 +264,7 @@ namespace LawDesktop
                     // Shot mode waits four seconds for the first page to render, captures, and
                     // then exits the application whether or not capture succeeded.
                     try { await Task.Delay(4000); await CaptureShots(); Application.Exit(); }
-                    catch (Exception _e) { AppInfo.Log("shots FAILED " + _e.Message); Application.Exit(); }
+                    catch (Exception ex) { AppInfo.Log("shots FAILED " + ex.Message); Application.Exit(); }
                 }
                 // Selects the first side row that is not a header.
                 for (int i = 0; i < side.Rows.Count; i++) { if (!side.Rows[i].Header) { side.Selected = i; break; } }

@@ -146,10 +146,10 @@ namespace LawDesktop {
             LoadFontScale();
             LoadRecents();
             if (MirrorDebug) { // 自测：弹映射盘窗（视觉留证）
-                System.Windows.Forms.Timer _mt = new System.Windows.Forms.Timer();
-                _mt.Interval = 1800;
-                _mt.Tick += delegate {
-                    _mt.Stop();
+                Timer mirrorTimer = new Timer();
+                mirrorTimer.Interval = 1800;
+                mirrorTimer.Tick += delegate {
+                    mirrorTimer.Stop();
                     try {
                         MirrorForm mf = new MirrorForm(mirrorCfg, uiScale,
                             null,
@@ -159,13 +159,13 @@ namespace LawDesktop {
                         mf.Show(this);
                     } catch (Exception ex) { AppInfo.Log("mirror debug failed " + ex.Message); }
                 };
-                _mt.Start();
+                mirrorTimer.Start();
             }
             if (SettingsDebug) { // 自测：弹设置窗（视觉回归用）
-                System.Windows.Forms.Timer _st = new System.Windows.Forms.Timer();
-                _st.Interval = 1500;
-                _st.Tick += delegate { _st.Stop(); try { ShowSettings(); } catch { } };
-                _st.Start();
+                Timer settingsTimer = new Timer();
+                settingsTimer.Interval = 1500;
+                settingsTimer.Tick += delegate { settingsTimer.Stop(); try { ShowSettings(); } catch { } };
+                settingsTimer.Start();
             }
             // Exceptions are swallowed so a failing mirror check never stops the window from
             // opening.
