@@ -489,14 +489,14 @@ namespace LawDesktop
             };
             bottom.Controls.Add(restoreLastBtn);
 
-            Button pData = new Button();
-            pData.Text = "删除选中";
-            pData.SetBounds((int)(350 * S), (int)(12 * S), (int)(110 * S), (int)(32 * S));
-            pData.FlatStyle = FlatStyle.Flat;
-            pData.FlatAppearance.BorderColor = Color.FromArgb(254, 202, 202);
-            pData.BackColor = Color.White;
-            pData.ForeColor = Color.FromArgb(185, 28, 28);
-            pData.Click += delegate
+            Button deleteBtn = new Button();
+            deleteBtn.Text = "删除选中";
+            deleteBtn.SetBounds((int)(350 * S), (int)(12 * S), (int)(110 * S), (int)(32 * S));
+            deleteBtn.FlatStyle = FlatStyle.Flat;
+            deleteBtn.FlatAppearance.BorderColor = Color.FromArgb(254, 202, 202);
+            deleteBtn.BackColor = Color.White;
+            deleteBtn.ForeColor = Color.FromArgb(185, 28, 28);
+            deleteBtn.Click += delegate
             {
                 List<string> targets = new List<string>();
                 foreach (TreeNode root in treeView.Nodes) CollectChecked(root, targets);
@@ -543,7 +543,7 @@ namespace LawDesktop
                 LoadDeleteTree(treeView);
                 MessageBox.Show("已删除 " + removed + " 项" + (failed > 0 ? ("，失败 " + failed + " 项（可能文件正被占用）") : "") + "。\n\n服务器文件不受影响。", "律师办");
             };
-            bottom.Controls.Add(pData);
+            bottom.Controls.Add(deleteBtn);
 
             Button close = new Button();
             close.Text = "关闭";
@@ -690,7 +690,7 @@ namespace LawDesktop
             MessageBox.Show("已从服务器恢复 " + ok + " 个文件" + (fail > 0 ? ("，失败 " + fail + " 个。") : "。"), "律师办");
         }
 
-        // ==================== Tab 1：一致性检查 ====================
+        // ==================== Tab：一致性检查 ====================
 
         private List<DiffRow> diffs = new List<DiffRow>();
 
@@ -739,12 +739,12 @@ namespace LawDesktop
             Panel right = new Panel { Dock = DockStyle.Fill };
             pvLocalTitle = new Label { Dock = DockStyle.Top, Height = (int)(24 * S), Text = "本地版：—", ForeColor = Color.FromArgb(71, 85, 105) };
             pvServerTitle = new Label { Dock = DockStyle.Top, Height = (int)(24 * S), Text = "服务器版：—", ForeColor = Color.FromArgb(71, 85, 105) };
-            SplitContainer right2 = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal };
+            SplitContainer previewSplit = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal };
             pvLocal = new WebView2 { Dock = DockStyle.Fill };
             pvServer = new WebView2 { Dock = DockStyle.Fill };
-            right2.Panel1.Controls.Add(pvLocal);
-            right2.Panel2.Controls.Add(pvServer);
-            right.Controls.Add(right2);
+            previewSplit.Panel1.Controls.Add(pvLocal);
+            previewSplit.Panel2.Controls.Add(pvServer);
+            right.Controls.Add(previewSplit);
             right.Controls.Add(pvServerTitle);
             right.Controls.Add(pvLocalTitle);
             split.Panel2.Controls.Add(right);
@@ -782,8 +782,8 @@ namespace LawDesktop
             {
                 // Ids are sent comma-separated in one request. For example, 3, 17, 42 gives
                 // "?ids=3,17,42".
-                string ids2 = string.Join(",", ids.ConvertAll(delegate(int x) { return x.ToString(); }).ToArray());
-                json = await fetchJson("/api/desktop/files_by_procs?ids=" + ids2);
+                string idList = string.Join(",", ids.ConvertAll(delegate(int x) { return x.ToString(); }).ToArray());
+                json = await fetchJson("/api/desktop/files_by_procs?ids=" + idList);
             }
             catch (Exception ex)
             {
@@ -937,14 +937,14 @@ namespace LawDesktop
         {
             try
             {
-                string tmp = Path.Combine(cfg.Root, MirrorService.TempFolderName);
-                Directory.CreateDirectory(tmp);
+                string tempDir = Path.Combine(cfg.Root, MirrorService.TempFolderName);
+                Directory.CreateDirectory(tempDir);
                 // Server previews go to a fresh GUID name in the temp folder, keeping the file's
                 // extension so the viewer can pick a renderer. Clicking several rows therefore
                 // never reuses a file that is still open.
-                string tmp2 = Path.Combine(tmp, Guid.NewGuid().ToString("N") + Path.GetExtension(row.Rel));
-                bool ok = download != null && await download(row.Url, tmp2);
-                if (ok && File.Exists(tmp2)) await LoadInto(pvServer, tmp2);
+                string tempFile = Path.Combine(tempDir, Guid.NewGuid().ToString("N") + Path.GetExtension(row.Rel));
+                bool ok = download != null && await download(row.Url, tempFile);
+                if (ok && File.Exists(tempFile)) await LoadInto(pvServer, tempFile);
                 else { try { pvServer.NavigateToString("<html><body style='font-family:sans-serif;color:#94a3b8;padding:20px'>服务器版本预览失败（可点「打开服务器版」）</body></html>"); } catch { } }
             }
             catch { }
@@ -1011,13 +1011,13 @@ namespace LawDesktop
         {
             try
             {
-                string tmp = Path.Combine(cfg.Root, MirrorService.TempFolderName);
-                Directory.CreateDirectory(tmp);
+                string tempDir = Path.Combine(cfg.Root, MirrorService.TempFolderName);
+                Directory.CreateDirectory(tempDir);
                 // Opening the server version reuses the bare file name in the temp folder. Opening
                 // the same file again downloads over the earlier temp copy.
-                string tmp2 = Path.Combine(tmp, Path.GetFileName(row.Rel));
-                bool ok = download != null && await download(row.Url, tmp2);
-                if (ok && File.Exists(tmp2)) Process.Start(tmp2);
+                string tempFile = Path.Combine(tempDir, Path.GetFileName(row.Rel));
+                bool ok = download != null && await download(row.Url, tempFile);
+                if (ok && File.Exists(tempFile)) Process.Start(tempFile);
             }
             catch (Exception ex) { MessageBox.Show("打开失败：" + ex.Message, "律师办"); }
         }
@@ -1237,7 +1237,7 @@ namespace LawDesktop
             cacheHint.Text = "完成（成功 " + okAll + " / 跳过 " + skipAll + " / 失败 " + failAll + "）";
         }
 
-        // ==================== Tab 2：旧版本管理 ====================
+        // ==================== Tab：旧版本管理 ====================
 
         private void BuildTabOld()
         {
@@ -1344,8 +1344,8 @@ namespace LawDesktop
             string baseName = Path.GetFileNameWithoutExtension(name);
             if (idx > 0)
             {
-                int us = baseName.LastIndexOf('.');
-                if (us > 0) baseName = baseName.Substring(0, us);
+                int dot = baseName.LastIndexOf('.');
+                if (dot > 0) baseName = baseName.Substring(0, dot);
             }
             // The target is rebuilt under the current root from the path relative to OldRoot. This
             // relies on old versions keeping the same subfolder layout as the live copy.
@@ -1366,7 +1366,7 @@ namespace LawDesktop
             LoadOldList();
         }
 
-        // ==================== Tab 3：设置 ====================
+        // ==================== Tab：设置 ====================
 
         private void BuildTabSettings()
         {
