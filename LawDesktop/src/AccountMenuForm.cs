@@ -40,7 +40,7 @@ namespace LawDesktop {
                 using (Font tf = new Font("Microsoft YaHei UI", 10.5f, FontStyle.Bold))
                 using (SolidBrush tb = new SolidBrush(Color.FromArgb(15, 23, 42))) g.DrawString(string.IsNullOrEmpty(user) ? "当前账号" : user, tf, tb, (int)(60 * s), (int)(13 * s));
                 using (Font tf = new Font("Microsoft YaHei UI", 8.5f))
-                using (SolidBrush tb = new SolidBrush(Color.FromArgb(100, 116, 139))) g.DrawString("已登录 · norbevik", tf, tb, (int)(60 * s), (int)(34 * s));
+                using (SolidBrush tb = new SolidBrush(Color.FromArgb(100, 116, 139))) g.DrawString("已登录 · " + AppInfo.Name, tf, tb, (int)(60 * s), (int)(34 * s));
             };
             Controls.Add(head);
 

@@ -169,7 +169,7 @@ namespace LawSetup
                 string content = "@echo off\r\ntimeout /t 2 /nobreak >nul\r\n" + rd + "del /f /q \"%~f0\"\r\n";
                 // Encoding.Default is the ANSI code page, which cmd reads batch files in; a path
                 // with characters outside that code page would not survive.
-                File.WriteAllText(tmp, content, System.Text.Encoding.Default);
+                File.WriteAllText(tmp, content, Encoding.Default);
                 var psi = new ProcessStartInfo("cmd.exe", "/c \"" + tmp + "\"");
                 psi.WindowStyle = ProcessWindowStyle.Hidden;
                 psi.CreateNoWindow = true;
